@@ -1,0 +1,11 @@
+namespace BelriNix.Application.Models;
+
+public enum CropFocus
+{
+    Center,
+    Left,
+    Right,
+    Top,
+    Bottom,
+    Custom
+}

@@ -1,0 +1,11 @@
+namespace BelriNix.Application.Models;
+
+public enum DisplayContentType
+{
+    YouTube,
+    Sponsor,
+    LocalVideo,
+    Image,
+    Institutional,
+    SpecialMessage
+}

@@ -1,0 +1,7 @@
+namespace BelriNix.Application.Models;
+
+public enum DisplayMessageSource
+{
+    AdminPanel,
+    QrCode
+}

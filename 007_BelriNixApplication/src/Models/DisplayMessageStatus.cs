@@ -1,0 +1,12 @@
+namespace BelriNix.Application.Models;
+
+public enum DisplayMessageStatus
+{
+    Draft,
+    PendingApproval,
+    Approved,
+    Rejected,
+    Scheduled,
+    Displayed,
+    Cancelled
+}

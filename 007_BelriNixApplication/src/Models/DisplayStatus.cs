@@ -1,0 +1,9 @@
+namespace BelriNix.Application.Models;
+
+public enum DisplayStatus
+{
+    Pending,
+    Active,
+    Maintenance,
+    Disabled
+}

@@ -1,0 +1,12 @@
+namespace BelriNix.Application.Models;
+
+public enum LicenseAdminPermission
+{
+    ManageLicenses,
+    SuspendLicense,
+    ReactivateLicense,
+    ChangeExpiration,
+    ScheduleSuspension,
+    CancelScheduledSuspension,
+    ChangeLimits
+}

@@ -1,0 +1,15 @@
+namespace BelriNix.Application.Models;
+
+public enum LicenseStatus
+{
+    NotConfigured,
+    Active,
+    Warning,
+    ScheduledSuspension,
+    GracePeriod,
+    Suspended,
+    Expired,
+    Revoked,
+    OfflineLimited,
+    ValidationFailed
+}

@@ -1,0 +1,14 @@
+namespace BelriNix.Application.Models;
+
+public enum LogoEffectType
+{
+    None,
+    SoftBlink,
+    OpacityPulse,
+    ScalePulse,
+    SoftGlow,
+    SoftRotate,
+    FadeIn,
+    FadeOut,
+    Sway
+}

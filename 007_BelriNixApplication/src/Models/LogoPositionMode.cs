@@ -1,0 +1,13 @@
+namespace BelriNix.Application.Models;
+
+public enum LogoPositionMode
+{
+    TopLeft,
+    TopRight,
+    BottomLeft,
+    BottomRight,
+    TopCenter,
+    BottomCenter,
+    Center,
+    Custom
+}

@@ -1,0 +1,10 @@
+namespace BelriNix.Application.Models;
+
+public enum MobileDeviceStatus
+{
+    Pending,
+    Authorized,
+    Revoked,
+    Blocked,
+    Expired
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using BelriNix.Domain.Modules;
+
+namespace BelriNix.Application.Models;
+
+/// <summary>
+/// A null ValidUntilUtc means no expiry is recorded; Limits defaults to null.
+/// </summary>
+public sealed record ModuleEntitlement(
+    Guid OrganizationId,
+    PlayerModule Module,
+    bool Enabled,
+    DateTimeOffset? ValidUntilUtc,
+    IReadOnlyDictionary<string, string>? Limits = null);

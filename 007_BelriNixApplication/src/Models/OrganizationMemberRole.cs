@@ -1,0 +1,9 @@
+namespace BelriNix.Application.Models;
+
+public enum OrganizationMemberRole
+{
+    Owner,
+    Administrator,
+    Operator,
+    Viewer
+}

@@ -1,0 +1,16 @@
+namespace BelriNix.Application.Models;
+
+public enum PlayerModule
+{
+    LocalMedia,
+    WebVideo,
+    LiveTv,
+    Campaigns,
+    DigitalSignage,
+    PublicMessages,
+    Scheduling,
+    RemoteContent,
+    RemoteSupport,
+    Analytics,
+    AutomaticUpdates
+}

@@ -1,0 +1,12 @@
+namespace BelriNix.Application.Models;
+
+public enum RemoteCommandStatus
+{
+    Pending,
+    Received,
+    Validated,
+    Executed,
+    Failed,
+    Expired,
+    Rejected
+}

@@ -1,0 +1,10 @@
+namespace BelriNix.Application.Models;
+
+public enum ScreenFillMode
+{
+    Uniform,
+    UniformToFill,
+    Stretch,
+    Original,
+    Custom
+}

@@ -1,0 +1,12 @@
+namespace BelriNix.Application.Models;
+
+public enum SpecialMessageStatus
+{
+    Draft,
+    Scheduled,
+    Waiting,
+    Displaying,
+    Completed,
+    Cancelled,
+    Failed
+}

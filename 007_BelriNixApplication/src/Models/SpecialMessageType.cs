@@ -1,0 +1,12 @@
+namespace BelriNix.Application.Models;
+
+public enum SpecialMessageType
+{
+    PresenceThankYou,
+    Welcome,
+    Birthday,
+    Congratulations,
+    Tribute,
+    Reservation,
+    Custom
+}

@@ -1,0 +1,12 @@
+namespace BelriNix.Application.Models;
+
+public enum TemplateElementType
+{
+    Logo,
+    Text,
+    Clock,
+    Date,
+    BottomBar,
+    Frame,
+    QrCode
+}

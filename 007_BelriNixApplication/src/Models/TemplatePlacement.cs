@@ -1,0 +1,11 @@
+namespace BelriNix.Application.Models;
+
+public enum TemplatePlacement
+{
+    TopLeft,
+    TopRight,
+    BottomLeft,
+    BottomRight,
+    Center,
+    Bottom
+}

@@ -1,0 +1,8 @@
+namespace BelriNix.Application.Models;
+
+public enum TemplateVisibilityRule
+{
+    Always,
+    YouTubeOnly,
+    SponsorOnly
+}

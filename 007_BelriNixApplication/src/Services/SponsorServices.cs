@@ -1,0 +1,45 @@
+using BelriNix.Application.Models;
+using BelriNix.Domain.Entities;
+
+namespace BelriNix.Application.Services;
+
+public static class SponsorScheduleFactory
+{
+    public static PlaybackSchedule Create(PublishedPlayerConfiguration configuration)
+    {
+        ArgumentNullException.ThrowIfNull(configuration);
+        // Inactive sponsors are dropped before ordering, so an empty or all-inactive list yields a
+        // schedule with no items.
+        var sponsors=configuration.Sponsors.Where(item=>item.IsActive).OrderBy(item=>item.SortOrder).ToArray();
+        var unified=configuration.General.UnifiedPlayback;
+        var sponsorItems=sponsors.Select((item,index)=>
+        {
+            // Unified playback overrides every sponsor's own timing: 110 s interval, 20 s
+            // duration, 130 s schedule interval.
+            var interval=unified!=null&&unified.Enabled?110:item.IntervalSeconds;
+            var duration=unified!=null&&unified.Enabled?20:item.DurationSeconds;
+            // Items are built lazily; the sequence is evaluated when the schedule enumerates it.
+            return new SponsorVideo(item.Id,item.Name,item.LocalPath,TimeSpan.FromSeconds(duration),item.Sha256,true,TimeSpan.FromSeconds(interval));
+        });
+        return new(TimeSpan.FromSeconds(unified!=null&&unified.Enabled?130:configuration.General.DefaultIntervalSeconds),sponsorItems);
+    }
+}
+
+public static class SponsorMedia
+{
+    public static bool IsStillImage(string path)
+    {
+        // Lowercasing makes ".JPG" and ".Png" count as images.
+        var extension=Path.GetExtension(path).ToLowerInvariant();
+        return extension is ".png" or ".jpg" or ".jpeg";
+    }
+
+    public static bool HasImageHeader(ReadOnlySpan<byte> header)
+    {
+        // Fewer than 8 bytes is rejected even though the JPEG check reads only 3.
+        if(header.Length<8)return false;
+        ReadOnlySpan<byte> png=[137,80,78,71,13,10,26,10];
+        // Accepts the 8-byte PNG signature or the 3-byte JPEG start marker.
+        return header[..8].SequenceEqual(png)||header[0]==0xFF&&header[1]==0xD8&&header[2]==0xFF;
+    }
+}
