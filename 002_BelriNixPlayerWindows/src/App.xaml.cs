@@ -7,7 +7,6 @@ using BelriNix.Application.Models;
 using BelriNix.Application.Services;
 using BelriNix.Infrastructure;
 using BelriNix.Infrastructure.Identity;
-using BelriNix.Infrastructure.Local;
 using BelriNix.Infrastructure.Media;
 using BelriNix.Infrastructure.Online;
 using BelriNix.Infrastructure.Persistence;

@@ -1,4 +1,3 @@
-using NORROVIO.Player.Domain.Iptv;
 using System;
 using System.Linq;
 

@@ -1,6 +1,5 @@
 using Microsoft.Web.WebView2.Wpf;
 using BelriNix.Application.Services;
-using BelriNix.Domain.Enums;
 using BelriNix.Infrastructure.Online;
 using System.Diagnostics;
 using System.Net.Http.Headers;

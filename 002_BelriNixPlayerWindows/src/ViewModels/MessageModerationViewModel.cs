@@ -286,17 +286,17 @@ public sealed class MessageModerationViewModel : ObservableObject
             var settings = (_presentation with { PositionMode = Position, MessageSizePercent = SizePercent }).Validate();
             // O telão exibe a mensagem via ScreenMessage legado derivado de DisplayMessage.
             var displayMessage = new DisplayMessage(
-                DisplayMessageId: Guid.NewGuid(),
-                Text: row.Message,
+                Id: Guid.NewGuid(),
+                MessageText: row.Message,
                 Style: settings.Style,
-                PositionMode: settings.PositionMode,
+                Position: settings.PositionMode,
                 DurationSeconds: settings.DurationSeconds,
                 Status: DisplayMessageStatus.Active,
                 Source: DisplayMessageSource.Online,
                 CreatedAtUtc: DateTimeOffset.UtcNow,
                 null,
                 PhotoPath: row.PhotoPath,
-                PhotoPositionMode: settings.PhotoPositionMode,
+                PhotoPosition: settings.PhotoPositionMode,
                 PhotoSizePercent: settings.PhotoSizePercent,
                 MessageSizePercent: settings.MessageSizePercent,
                 Presentation: settings);

@@ -61,34 +61,10 @@ public sealed record DisplayMessage(
         // Does not call this record's Validate; the legacy message's own Validate below does the
         // checking.
         var text = Normalize(MessageText);
-        var legacy = new SpecialScreenMessage(
-            Id: Id,
-            Title: string.Empty,
-            Body: string.Empty,
-            LayoutJson: null,
-            MessageType: SpecialMessageType.Marketing,
-            CampaignName: "Mensagem livre",
-            PlainText: text,
-            Style: Style,
-            Position: Position,
-            DurationSeconds: DurationSeconds,
-            EntranceAnimation: Presentation?.EntranceAnimation ?? "Fade",
-            ExitAnimation: Presentation?.ExitAnimation ?? "Fade",
-            PreferredMonitorId: null,
-            RepeatUntilAcknowledged: false,
-            DisplayAtUtc: null,
-            PlayCount: 1,
-            MaximumRepeats: 0,
-            Status: SpecialMessageStatus.Pending,
-            CreatedAtUtc: CreatedAtUtc,
-            DisplayedAtUtc: null,
-            AcknowledgedAtUtc: null,
-            UpdatedAtUtc: null,
-            PhotoPath: PhotoPath,
-            PhotoPosition: PhotoPosition,
-            PhotoSizePercent: PhotoSizePercent,
-            MessageSizePercent: MessageSizePercent,
-            Presentation: Presentation);
+        var legacy = new SpecialScreenMessage(Id, "", "", "", SpecialMessageType.Custom, "Mensagem livre", text, Style, Position,
+            DurationSeconds, Presentation?.EntranceAnimation ?? "Fade", Presentation?.ExitAnimation ?? "Fade", "", false, null, 1, 0,
+            SpecialMessageStatus.Pending, CreatedAtUtc, PhotoPath: PhotoPath, PhotoPositionMode: PhotoPosition ?? "Centro da tela",
+            PhotoSizePercent: PhotoSizePercent, MessageSizePercent: MessageSizePercent, Presentation: Presentation);
         // Returns the validated legacy message, so any rule it enforces can make this conversion
         // throw.
         return legacy.Validate();

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using NORROVIO.Player.Domain;
 
 namespace BelriNix.Application.Models;
 

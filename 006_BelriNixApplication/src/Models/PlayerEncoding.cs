@@ -38,8 +38,8 @@ public sealed record OnlineLicenseConfig(
     /// Only enabled and the timeout vary; endpoint, key id, algorithm, public key, interval and
     /// clock skew always come from the constants.
     /// </summary>
-    public static OnlineLicenseConfig Official(bool enabled = true, int requestTimeoutSeconds = 15)
-        => new(enabled, OfficialEndpoint, OfficialKeyId, OfficialSignatureAlgorithm, OfficialPublicKeyPem,
+    public static OnlineLicenseConfig Official(bool networkEnabled = true, int requestTimeoutSeconds = 15)
+        => new(networkEnabled, OfficialEndpoint, OfficialKeyId, OfficialSignatureAlgorithm, OfficialPublicKeyPem,
             requestTimeoutSeconds, OfficialValidationIntervalHours, OfficialMaximumClockSkewMinutes);
 }
 

@@ -61,7 +61,7 @@ public sealed class LocalMvpService
         return _settings.SaveAsync(settings, token);
     }
 
-    public async Task<LocalSponsorItem> AddSponsorAsync(string sourcePath, string friendlyName, int duration, int interval, IProgress<double> progress, CancellationToken token, string? company = null)
+    public async Task<LocalSponsorItem> AddSponsorAsync(string sourcePath, string friendlyName, int duration, int interval, IProgress<double> progress, CancellationToken token = default, string? company = null)
     {
         ValidateTimes(duration, interval);
         if (!SponsorMedia.IsVideo(sourcePath)) throw new InvalidOperationException("A biblioteca de vídeos aceita somente MP4, MOV, AVI, MKV ou WebM.");

@@ -1,5 +1,4 @@
 using BelriNix.Domain.Entities;
-using BelriNix.Domain.Enums;
 
 namespace BelriNix.Application.Services;
 

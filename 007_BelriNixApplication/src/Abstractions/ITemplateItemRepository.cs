@@ -30,4 +30,11 @@ public interface ITemplateItemRepository
         DateOnly from,
         DateOnly to,
         CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Returns one page of template plays matching the query; SponsorId and Status do not apply.
+    /// </summary>
+    Task<TemplatePlaybackPage> QueryPlaybackHistoryAsync(PlaybackQuery query, CancellationToken cancellationToken = default);
+
+    Task<TemplatePlaybackSummary> GetPlaybackSummaryAsync(PlaybackQuery query, CancellationToken cancellationToken = default);
 }

@@ -1,4 +1,3 @@
-using BelriNix.Domain.Campaigns;
 
 namespace BelriNix.Application.Models;
 

@@ -3,5 +3,8 @@ namespace BelriNix.Application.Models;
 public enum DisplayMessageSource
 {
     AdminPanel,
-    QrCode
+    QrCode,
+    ALGARISMOS24horasAPI,
+    InstantSupport,
+    Online
 }

@@ -8,5 +8,8 @@ public enum DisplayMessageStatus
     Rejected,
     Scheduled,
     Displayed,
-    Cancelled
+    Cancelled,
+    Exibida,
+    Displaying,
+    Active
 }

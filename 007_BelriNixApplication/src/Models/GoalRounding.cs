@@ -4,5 +4,6 @@ public enum GoalRounding
 {
     ParaBaixo,
     ParaCima,
-    MaisProximo
+    MaisProximo,
+    Nearest
 }

@@ -24,7 +24,10 @@ public sealed record LicenseState(
     bool IsManualSuspension,
     string? SignedLicenseToken,
     string? FailureReason,
-    DateTimeOffset UpdatedAtUtc)
+    DateTimeOffset UpdatedAtUtc,
+    bool IsSignatureVerified = false,
+    DateTimeOffset? SignatureVerifiedAtUtc = null,
+    DateTimeOffset? SignedIssuedAtUtc = null)
 {
     /// <summary>
     /// Starting state before any licence exists: no licence id and every date null. WarningDays is

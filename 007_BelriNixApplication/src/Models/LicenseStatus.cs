@@ -11,5 +11,13 @@ public enum LicenseStatus
     Expired,
     Revoked,
     OfflineLimited,
-    ValidationFailed
+    ValidationFailed,
+    Blocked,
+    Rejected,
+    SignatureFailed,
+    WarningPreventive,
+    ScheduledSuspensionWarning,
+    AdministrativeLicense,
+    Disabled,
+    InstallationNotRegistered
 }

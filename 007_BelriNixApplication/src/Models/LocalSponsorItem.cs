@@ -33,4 +33,7 @@ public sealed record LocalSponsorItem(
     string? CommercialPlan = null,
     int MonthlyGoal = 0,
     string Notes = "",
-    bool IsDeleted = false);
+    bool IsDeleted = false,
+    string SchedulePreset = "Todos os dias",
+    TimeOnly? DailyStart = null,
+    TimeOnly? DailyEnd = null);

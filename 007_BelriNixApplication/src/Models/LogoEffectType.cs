@@ -10,5 +10,16 @@ public enum LogoEffectType
     SoftRotate,
     FadeIn,
     FadeOut,
-    Sway
+    Sway,
+    SoftRotation,
+    Appear,
+    Disappear,
+    Shake,
+    Fade,
+    Pulse,
+    Zoom,
+    Blink,
+    Flash,
+    Celebrate,
+    Glow
 }

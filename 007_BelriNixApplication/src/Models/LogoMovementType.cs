@@ -10,5 +10,17 @@ public enum LogoMovementType
     Traverse,
     Bounce,
     FadeLoop,
-    Pulse
+    Pulse,
+    SoftEntry,
+    HorizontalSlide,
+    VerticalSlide,
+    Floating,
+    CrossScreen,
+    AppearDisappear,
+    Fade,
+    Zoom,
+    Blink,
+    HorizontalLoop,
+    HorizontalBounce,
+    VerticalSweep
 }

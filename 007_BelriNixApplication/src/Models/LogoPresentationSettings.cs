@@ -1,5 +1,4 @@
 using System;
-using BelriNix.Domain.Models;
 
 namespace BelriNix.Application.Models;
 

@@ -1,4 +1,3 @@
-using BelriNix.Domain.Displays;
 
 namespace BelriNix.Application.Models;
 

@@ -6,5 +6,7 @@ public enum MobileDeviceStatus
     Authorized,
     Revoked,
     Blocked,
-    Expired
+    Expired,
+    Approved,
+    Limbo
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BelriNix.Domain.Modules;
 
 namespace BelriNix.Application.Models;
 

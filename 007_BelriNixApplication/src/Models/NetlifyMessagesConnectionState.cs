@@ -18,5 +18,13 @@ public enum NetlifyMessagesConnectionState
     InstallationNotRegistered,
     LicenseBlocked,
     ServiceError,
-    ServiceDisabled
+    ServiceDisabled,
+    NotFound,
+    Reachable,
+    Offline,
+    Disabled,
+    Error,
+    Rejected,
+    LicenseValidationUnavailable,
+    Unavailable
 }

@@ -12,5 +12,13 @@ public enum PlayerModule
     RemoteContent,
     RemoteSupport,
     Analytics,
-    AutomaticUpdates
+    AutomaticUpdates,
+    Dashboard,
+    FutebolTv,
+    CampaignLoop,
+    MediaCenter,
+    Personalization,
+    Messages,
+    Reports,
+    Iptv
 }

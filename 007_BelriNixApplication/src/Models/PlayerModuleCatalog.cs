@@ -1,4 +1,3 @@
-using BelriNix.Domain.Modules;
 
 namespace BelriNix.Application.Models;
 

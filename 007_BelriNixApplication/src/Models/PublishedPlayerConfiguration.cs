@@ -1,7 +1,6 @@
 namespace BelriNix.Application.Models;
 
 using BelriNix.Domain.Entities;
-using BelriNix.Domain.ValueObjects;
 using System.Collections.Generic;
 
 public sealed record PublishedPlayerConfiguration(

@@ -1,4 +1,3 @@
-using BelriNix.Domain.Enums;
 
 namespace BelriNix.Application.Models;
 

@@ -6,5 +6,10 @@ public enum ScreenFillMode
     UniformToFill,
     Stretch,
     Original,
-    Custom
+    Custom,
+    Fill,
+    FillScreen,
+    FitCover,
+    FitWithoutCropping,
+    OriginalSize
 }

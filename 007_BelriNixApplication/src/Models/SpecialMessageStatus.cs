@@ -8,5 +8,8 @@ public enum SpecialMessageStatus
     Displaying,
     Completed,
     Cancelled,
-    Failed
+    Failed,
+    Pending,
+    Displayed,
+    Archived
 }

@@ -8,5 +8,6 @@ public enum SpecialMessageType
     Congratulations,
     Tribute,
     Reservation,
-    Custom
+    Custom,
+    FreeMessage
 }

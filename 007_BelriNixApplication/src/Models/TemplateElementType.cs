@@ -8,5 +8,7 @@ public enum TemplateElementType
     Date,
     BottomBar,
     Frame,
-    QrCode
+    QrCode,
+    SponsorBar,
+    ClockPanel
 }

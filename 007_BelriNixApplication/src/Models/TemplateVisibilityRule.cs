@@ -4,5 +4,7 @@ public enum TemplateVisibilityRule
 {
     Always,
     YouTubeOnly,
-    SponsorOnly
+    SponsorOnly,
+    OnlyNormal,
+    OnlySponsor
 }

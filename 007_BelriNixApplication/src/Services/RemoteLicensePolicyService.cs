@@ -5,6 +5,56 @@ namespace BelriNix.Application.Services;
 
 public sealed class RemoteLicensePolicyService : ILicensePolicyService
 {
+    private readonly object _sync=new();
+    private DateTimeOffset? _panelBlockIssuedAtUtc;
+    private bool _localClockBlocked;
+
+    /// <summary>
+    /// True while a signed emergency block or a local clock block is in force.
+    /// </summary>
+    public bool IsEmergencyPanelBlocked{get{lock(_sync)return _panelBlockIssuedAtUtc is not null||_localClockBlocked;}}
+
+    /// <summary>
+    /// Engages the emergency panel block issued at the given time, keeping the newest time seen.
+    /// DateTimeOffset.MinValue resets both blocks. Returns whether a block is now in force.
+    /// </summary>
+    public bool ApplyEmergencyPanelBlock(DateTimeOffset issuedAtUtc)
+    {
+        lock(_sync)
+        {
+            if(issuedAtUtc==DateTimeOffset.MinValue)
+            {
+                _panelBlockIssuedAtUtc=null;
+                _localClockBlocked=false;
+                return false;
+            }
+            if(_panelBlockIssuedAtUtc is not {} current||issuedAtUtc>current)_panelBlockIssuedAtUtc=issuedAtUtc;
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// Clears the blocks only for a verified, active licence signed after the block was issued and
+    /// not later than now; returns whether no block is left.
+    /// </summary>
+    public bool TryClearEmergencyPanelBlock(LicenseState state,DateTimeOffset now)
+    {
+        lock(_sync)
+        {
+            if(state.Status!=LicenseStatus.Active||!state.IsSignatureVerified||state.SignedIssuedAtUtc is not {} signedAt||signedAt>now)
+                return _panelBlockIssuedAtUtc is null&&!_localClockBlocked;
+            if(_panelBlockIssuedAtUtc is {} blockedAt&&signedAt<=blockedAt)return false;
+            _panelBlockIssuedAtUtc=null;
+            _localClockBlocked=false;
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// Blocks the panel after an expired lease or a clock rollback, until a newer lease clears it.
+    /// </summary>
+    public void ApplyLocalClockBlock(){lock(_sync)_localClockBlocked=true;}
+
     /// <summary>
     /// Only these three statuses restrict features; any other status leaves every capability
     /// allowed.

@@ -23,6 +23,27 @@ public static class SponsorScheduleFactory
         });
         return new(TimeSpan.FromSeconds(unified!=null&&unified.Enabled?130:configuration.General.DefaultIntervalSeconds),sponsorItems);
     }
+
+    /// <summary>
+    /// Active, not deleted and under an active contract; the day and time rules are left to
+    /// IsEligible.
+    /// </summary>
+    public static bool IsOperational(LocalSponsorItem item)=>item.IsActive&&!item.IsDeleted&&item.ContractActive;
+
+    /// <summary>
+    /// Operational, inside the contract dates, on a day of the schedule preset and inside the daily
+    /// window; an open start or end of the window is not checked.
+    /// </summary>
+    public static bool IsEligible(LocalSponsorItem item,DateTime now)
+    {
+        if(!IsOperational(item))return false;
+        var today=DateOnly.FromDateTime(now);
+        if(item.ContractStart is {} start&&today<start||item.ContractEnd is {} end&&today>end)return false;
+        var weekend=now.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday;
+        if(item.SchedulePreset=="Segunda a sexta"&&weekend||item.SchedulePreset=="Fim de semana"&&!weekend)return false;
+        var time=TimeOnly.FromDateTime(now);
+        return (item.DailyStart is not {} from||time>=from)&&(item.DailyEnd is not {} to||time<to);
+    }
 }
 
 public static class SponsorMedia
@@ -32,6 +53,12 @@ public static class SponsorMedia
         // Lowercasing makes ".JPG" and ".Png" count as images.
         var extension=Path.GetExtension(path).ToLowerInvariant();
         return extension is ".png" or ".jpg" or ".jpeg";
+    }
+
+    public static bool IsVideo(string path)
+    {
+        var extension=Path.GetExtension(path).ToLowerInvariant();
+        return extension is ".mp4" or ".mov" or ".avi" or ".mkv" or ".webm";
     }
 
     public static bool HasImageHeader(ReadOnlySpan<byte> header)
