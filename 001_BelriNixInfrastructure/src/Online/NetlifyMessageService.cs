@@ -131,7 +131,7 @@ public sealed class NetlifyMessageService : INetlifyMessageService
     /// Devolve os bytes e o tipo da imagem da mensagem (JPEG, PNG ou WebP), ou
     /// <c>null</c> em falha, tipo não suportado ou tamanho acima do limite.
     /// </summary>
-    public async Task<(byte[] Bytes, string ContentType)?> GetImageAsync(string messageId, CancellationToken cancellationToken = default)
+    public async Task<(byte[] Content, string ContentType)?> GetImageAsync(string messageId, CancellationToken cancellationToken = default)
     {
         if (!TryGetAuthorizationToken(out string authorizationToken))
         {

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using BelriNix.Infrastructure.Updates;
 using System.Text.Json;
 
 namespace BelriNix.Infrastructure.Online;

@@ -34,6 +34,6 @@ public sealed class DisabledNetlifyMessageService : INetlifyMessageService
     /// <summary>
     /// Null means no image; callers must handle it as the normal result here.
     /// </summary>
-    public Task<(byte[] Data, string ContentType)?> GetImageAsync(string messageId, CancellationToken cancellationToken = default) =>
-        Task.FromResult<(byte[] Data, string ContentType)?>(null);
+    public Task<(byte[] Content, string ContentType)?> GetImageAsync(string messageId, CancellationToken cancellationToken = default) =>
+        Task.FromResult<(byte[] Content, string ContentType)?>(null);
 }

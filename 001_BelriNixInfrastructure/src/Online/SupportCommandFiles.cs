@@ -3,7 +3,7 @@ using System.IO.Compression;
 namespace BelriNix.Infrastructure.Online;
 
 /// <summary>Instalação em staging, troca de estado e escrita atômica dos arquivos de suporte.</summary>
-public static class SupportUpdateFiles
+public static partial class SupportCommandFiles
 {
     /// <summary>
     /// Name of the player executable that a release directory must contain before extraction counts
@@ -59,7 +59,7 @@ public static class SupportUpdateFiles
         // The package is accepted only if it brings both the player and the updater executables.
         if (!File.Exists(Path.Combine(target, PlayerExecutable)) || !File.Exists(Path.Combine(target, "NORROVIO.Player.Updater.exe"))) throw new InvalidDataException("Incomplete NORROVIO PLAYER distribution.");
     }
-    public static void WriteResult(string id, string status) => AtomicWrite("result.json", System.Text.Json.JsonSerializer.Serialize(new SupportUpdateResult(id, status), SupportProtocol.Json));
+    public static void WriteResult(string id, string status) => AtomicWrite("result.json", System.Text.Json.JsonSerializer.Serialize(new SupportCommandResult(id, status), SupportProtocol.Json));
     public static void AtomicWrite(string name, string content)
     {
         if (string.IsNullOrWhiteSpace(name) || Path.GetFileName(name) != name || name.Contains(':')) throw new InvalidDataException("Invalid support file name.");
