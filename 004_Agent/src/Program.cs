@@ -234,7 +234,8 @@ while (true)
                     await PlayerAutomaticUpdate.StageAsync(
                         updateHttp, update, validUpdate, agentPath,
                         temporaryUnsignedRelease,
-                        DateTimeOffset.UtcNow);
+                        DateTimeOffset.UtcNow,
+                        CancellationToken.None);
                     stagedUpdateVersion = validUpdate.Version;
                 }
             }

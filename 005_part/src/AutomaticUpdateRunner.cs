@@ -59,11 +59,11 @@ internal static class AutomaticUpdateRunner
             // Verification must precede MarkInstalling and the start, so an installer that fails
             // it is never recorded as installing nor run.
             PlayerAutomaticUpdate.VerifyInstaller(
-                pending.Value.Manifest,
+                pending.Value.Update,
                 helperPath,
                 unsignedReleasePolicy,
                 DateTimeOffset.UtcNow);
-            PlayerAutomaticUpdate.MarkInstalling(pending.Value.Manifest.Version);
+            PlayerAutomaticUpdate.MarkInstalling(pending.Value.Update.Version);
             var startInfo = new ProcessStartInfo(PlayerAutomaticUpdate.InstallerPath)
             {
                 UseShellExecute = false,

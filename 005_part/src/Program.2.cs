@@ -16,7 +16,7 @@ internal static class SupportRestartRunner
             Directory.CreateDirectory(SupportProtocol.Root);
             using var setupLock = new FileStream(Path.Combine(SupportProtocol.Root, "restart-helper.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             var request = JsonSerializer.Deserialize<SupportRestartRequest>(await File.ReadAllTextAsync(Path.Combine(SupportProtocol.Root, id + ".restart.json")), SupportProtocol.Json) ?? throw new InvalidDataException("Missing recovery request.");
-            var command = SupportProtocol.Validate(request.Envelope, request.InstallationId);
+            var command = SupportProtocol.Validate(request.Envelope, request.InstallationId, DateTimeOffset.UtcNow);
             if (command.Id != id || command.Kind != "restart-app") throw new InvalidDataException("Wrong recovery command.");
             using var parent = Process.GetProcessById(request.ParentPid);
             var executable = SupportRestartPolicy.ValidateTarget(request, AppContext.BaseDirectory, parent.MainModule?.FileName ?? "", parent.StartTime.ToUniversalTime().Ticks);
