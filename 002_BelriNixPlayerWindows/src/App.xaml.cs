@@ -175,7 +175,7 @@ public partial class App : System.Windows.Application
                 repository);
             var licenseRepository = new LicenseStateRepository(database);
             var onlineConfig = OnlineLicenseConfigLoader.Load();
-            var supportCredentials = new SupportCredentialStore(null);
+            var supportCredentials = new SupportCredentialStore();
             var deviceRequestProof = new CngDeviceRequestProof();
             var offlineValidator = new NetlifySignedLicenseStateValidator(
                 onlineConfig,
@@ -547,7 +547,7 @@ public partial class App : System.Windows.Application
             config,
             new Ed25519Verifier(),
             deviceToken,
-            deviceRequestProof: deviceRequestProof);
+            deviceProof: deviceRequestProof);
         _licenseScheduler = new NetlifyLicenseScheduler(
             validation,
             licenseRepository,

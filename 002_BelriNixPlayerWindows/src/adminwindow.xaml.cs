@@ -282,6 +282,16 @@ public partial class AdminWindow
         await _viewModel.MoveTemplateToPositionAsync(source, targetIndex);
     }
 
+    /// <summary>The element itself or its nearest ancestor of type T, walking the visual tree (the logical tree for text elements).</summary>
+    private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+    {
+        while (current is not null and not T)
+            current = current is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
+                ? System.Windows.Media.VisualTreeHelper.GetParent(current)
+                : LogicalTreeHelper.GetParent(current);
+        return current as T;
+    }
+
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
         // The playback views are created only after the view model has initialised. _ready is
@@ -443,11 +453,11 @@ public partial class AdminWindow
         var contentId = current?.Id.ToString("D")
             ?? (screenSource == "YouTube"
                 ? _viewModel.CurrentYouTubeVideoIdOnScreen
-                : screenSource == "Iptv" ? futebol?.ContentId : null);
+                : screenSource == "Iptv" ? futebol?.SelectedId : null);
         var contentTitle = current?.Name
             ?? (screenSource == "YouTube"
                 ? _viewModel.SharedPlayback?.CurrentTitle
-                : screenSource == "Iptv" ? futebol?.Title : null);
+                : screenSource == "Iptv" ? futebol?.SelectedName : null);
         var rawTemplates = (await _viewModel.LocalService.GetTemplatesAsync(token)).ToArray();
         var templates = rawTemplates
             .OrderBy(item => item.SortOrder)
@@ -496,12 +506,12 @@ public partial class AdminWindow
                 item.Record.Id, item.Record.SponsorId, item.SponsorName, item.ContentName,
                 item.Record.StartedAtUtc, item.Record.FinishedAtUtc, item.Record.DurationSeconds,
                 item.Record.CompletionStatus, item.Record.WasCompleted, item.Record.WasManualTest, item.CountsTowardGoal,
-                ContentKind: "video", ClientName: item.SponsorName))
+                ContentType: "video", ClientName: item.SponsorName))
             .Concat(templateReportsResult.Items.Select(item => new RemotePlaybackReportItem(
                 item.Record.Id, item.Record.TemplateId, item.ClientName, item.TemplateName,
                 item.Record.StartedAtUtc, item.Record.FinishedAtUtc, item.Record.DurationSeconds,
                 "Completed", true, item.Record.WasManualTest, false,
-                ContentKind: "template", ClientName: item.ClientName)))
+                ContentType: "template", ClientName: item.ClientName)))
             .OrderByDescending(item => item.StartedAtUtc)
             .Take(100)
             .ToArray();
@@ -534,24 +544,24 @@ public partial class AdminWindow
 
         // Protocol 3. CurrentSequence is 0 when no shared playback exists.
         return new RemoteOperationalSnapshot(
-            ProtocolVersion: 3,
-            CurrentSequence: _viewModel.SharedPlayback?.SynchronizationSequence ?? 0,
+            SchemaVersion: 3,
+            ObservedStateSequence: _viewModel.SharedPlayback?.SynchronizationSequence ?? 0,
             InventoryToken: inventoryToken,
-            ScreenSource: screenSource,
+            Source: screenSource,
             PlaybackStatus: observation.Status,
-            ContentId: contentId,
-            CurrentTitle: contentTitle,
+            CurrentContentId: contentId,
+            CurrentContentName: contentTitle,
             PositionSeconds: observation.PositionSeconds,
             Volume: observation.Volume,
             Sponsors: activeSponsors,
-            ChannelCatalogToken: futebol?.ChannelCatalogToken,
+            ChannelCatalogToken: futebol?.Token,
             Channels: futebol?.Channels,
             Templates: templates,
-            Reports: combinedReport,
-            MessageHistory: historyItems,
+            PlaybackReport: combinedReport,
+            Messages: historyItems,
             Logos: logos,
             LibraryToken: libraryToken,
-            GeneralSettingsToken: generalSettingsToken,
+            ConfigurationToken: generalSettingsToken,
             Personalization: personalization,
             LedOutput: ledOutput,
             TemplateWindow: templateWindow,

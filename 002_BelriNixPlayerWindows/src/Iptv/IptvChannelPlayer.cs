@@ -245,7 +245,7 @@ public sealed class IptvChannelPlayer : IAsyncDisposable
         return url is null ? Task.CompletedTask : PlayAsync(url, token);
     }
 
-    public Task StopAsync()
+    public Task StopAsync(CancellationToken token = default)
     {
         return _native.RunAsync(() =>
         {
@@ -256,7 +256,7 @@ public sealed class IptvChannelPlayer : IAsyncDisposable
             _currentUrl = null;
             _mediaPlayer?.Stop();
             return Task.CompletedTask;
-        });
+        }, token);
     }
 
     public async ValueTask DisposeAsync()

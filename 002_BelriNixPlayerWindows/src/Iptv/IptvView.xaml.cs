@@ -635,7 +635,7 @@ public partial class IptvView : UserControl, IAsyncDisposable
             var selectedSource = _client.CreatePlaybackUri(connection, channel.StreamId, preferredExtension);
 
             _currentChannel = channel;
-            await _player.PlayAsync(channel, selectedSource, token);
+            await _player.PlayAsync(selectedSource, token);
             StatusText.Text = $"Preparando {channel.Name} • áudio desligado";
 
             // While IPTV is on the public screen the preview surface is not reattached, so the

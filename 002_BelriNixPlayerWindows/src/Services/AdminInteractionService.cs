@@ -107,6 +107,8 @@ public sealed class AdminInteractionService : IAdminInteractionService
         try
         {
             EnsureScreenWindowCreated(configuration, ScreenSource.Sponsors);
+            // "Next" plays the loop's next sponsor now; the provider reads whichever screen is open.
+            SetNextSponsorProvider = () => _screen?.TakeNextSponsor()!;
             _preview = new("Ao vivo", "Patrocínios em looping", null, DateTimeOffset.Now, true, true);
         }
         catch { _activeSource = null; throw; }

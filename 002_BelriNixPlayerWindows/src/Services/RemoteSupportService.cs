@@ -224,7 +224,7 @@ public sealed class RemoteSupportService : IAsyncDisposable
                 }
                 return pendingModules;
             },
-            apply: async (pendingModules, cancellationToken) =>
+            consume: async (pendingModules, cancellationToken) =>
             {
                 if (pendingModules is not null) await ApplyRemoteModulesOutsideAuthorityGateAsync(pendingModules.Modules, pendingModules.Envelope, pendingModules.Lease, cancellationToken).ConfigureAwait(false);
             },

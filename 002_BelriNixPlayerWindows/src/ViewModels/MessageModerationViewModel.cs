@@ -232,7 +232,7 @@ public sealed class MessageModerationViewModel : ObservableObject
                     var fetched = await _service.GetImageAsync(record.Id);
                     if (fetched is not null)
                     {
-                        photoPath = MessageImageCache.Save(record.Id, fetched.Value.Content, fetched.Value.MimeType);
+                        photoPath = MessageImageCache.Save(record.Id, fetched.Value.Content, fetched.Value.ContentType);
                         thumbnail = MessageImageCache.LoadThumbnail(photoPath);
                     }
                 }

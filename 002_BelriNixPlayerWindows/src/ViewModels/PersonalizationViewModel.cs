@@ -30,6 +30,40 @@ public sealed class PersonalizationViewModel : ObservableObject
     private int _qrSize = 180, _photoSizePercent = 40, _messageSizePercent = 100;
     private TemplateVideoViewportSettings _templateVideoViewport = TemplateVideoViewportSettings.Default;
 
+    public PersonalizationViewModel(LocalMvpService service, IAdminInteractionService ui, LicenseViewModel? license, MessageModerationViewModel? messages)
+    {
+        _service = service; _ui = ui; _license = license!; Messages = messages!;
+        IncreasePhotoSizeCommand = new RelayCommand(_ => PhotoSizePercent += 5);
+        DecreasePhotoSizeCommand = new RelayCommand(_ => PhotoSizePercent -= 5);
+        RestorePhotoSizeCommand = new RelayCommand(_ => PhotoSizePercent = 40);
+        IncreaseMessageSizeCommand = new RelayCommand(_ => MessageSizePercent += 10);
+        DecreaseMessageSizeCommand = new RelayCommand(_ => MessageSizePercent -= 10);
+        RestoreMessageSizeCommand = new RelayCommand(_ => MessageSizePercent = 100);
+        SaveCommand = new AsyncRelayCommand(_ => SaveAsync(false));
+        ApplyCommand = new AsyncRelayCommand(_ => SaveAsync(true));
+        PreviewMessageCommand = new RelayCommand(_ => PreviewMessage());
+        ShowMessageCommand = new AsyncRelayCommand(_ => ShowAsync());
+        SaveDraftCommand = new AsyncRelayCommand(_ => SaveDraftAsync());
+        ClearMessageCommand = new RelayCommand(_ => ClearMessage());
+        RestoreCommand = new RelayCommand(_ => RestoreLogoDefaults());
+        PickPhotoCommand = new RelayCommand(_ => PickPhoto());
+        RemovePhotoCommand = new RelayCommand(_ => PhotoPath = null);
+        RefreshMessageHistoryCommand = new AsyncRelayCommand(_ => LoadMessageHistoryAsync());
+        ReuseMessageCommand = new RelayCommand(p => ReuseMessage(p as MessageHistoryRowViewModel));
+        ArchiveMessageCommand = new AsyncRelayCommand(p => ArchiveMessageAsync(p as MessageHistoryRowViewModel));
+        IncreaseQrSizeCommand = new AsyncRelayCommand(_ => ChangeQrSizeAsync(20));
+        DecreaseQrSizeCommand = new AsyncRelayCommand(_ => ChangeQrSizeAsync(-20));
+        RestoreQrSizeCommand = new AsyncRelayCommand(_ => SetQrSizeAsync(180));
+        PreviewQrCommand = new RelayCommand(_ => PreviewQr());
+        CopyQrLinkCommand = new RelayCommand(_ => CopyQrLink());
+        OpenQrFormCommand = new RelayCommand(_ => { if (HasInstallationId) _ui.OpenExternal(QrCodeUrl); });
+        SaveBroadcastTemplateCommand = new AsyncRelayCommand(_ => SaveBroadcastTemplateAsync());
+        SaveQrSettingsCommand = new AsyncRelayCommand(_ => SaveQrSettingsAsync());
+        SaveMessageAppearanceCommand = new AsyncRelayCommand(_ => SaveMessageAppearanceAsync());
+        PickBroadcastTemplateCommand = new RelayCommand(_ => PickBroadcastTemplate());
+        RemoveBroadcastTemplateCommand = new AsyncRelayCommand(_ => RemoveBroadcastTemplateAsync());
+    }
+
     public MessageModerationViewModel Messages { get; }
     public ObservableCollection<string> Variants { get; } = new(LogoPresentationSettings.LogoIds);
     public ObservableCollection<string> Positions { get; } = new(Domain.PreviewPosition.Names);
@@ -505,8 +539,8 @@ public sealed class PersonalizationViewModel : ObservableObject
             "Mensagem livre", string.Join(' ', (Message ?? "").Split(default(char[]), StringSplitOptions.RemoveEmptyEntries)),
             presentation.Style, presentation.PositionMode, presentation.DurationSeconds,
             presentation.EntranceAnimation, presentation.ExitAnimation, null,
-            IsCensoredByPolicy: false, IsProfane: false, ExpiresAtUtc: default, Priority: 1, RetryCount: 0,
-            Status: SpecialMessageStatus.Pending, CreatedAtUtc: DateTimeOffset.UtcNow, PhotoPath: PhotoPath,
+            ShowToastAnimation: false, ScheduledAt: null, RepeatCount: 1, RepeatIntervalMinutes: 0,
+            Status: SpecialMessageStatus.Pending, CreatedAt: DateTimeOffset.UtcNow, PhotoPath: PhotoPath,
             PhotoPositionMode: presentation.PhotoPositionMode, PhotoSizePercent: presentation.PhotoSizePercent,
             MessageSizePercent: presentation.MessageSizePercent, Presentation: presentation).Validate();
     }
@@ -830,7 +864,7 @@ public sealed class PersonalizationViewModel : ObservableObject
     /// Editor percentages are stored as fractions for positions (30 becomes 0.30), while width,
     /// sizes and opacity stay as percentages.
     /// </summary>
-    private MessagePresentationSettings BuildMessagePresentation() => new(
+    private MessagePresentationSettings BuildMessagePresentation() => new MessagePresentationSettings(
         MessagePosition, MessagePositionXPercent / 100, MessagePositionYPercent / 100, MessageWidthPercent,
         PhotoPosition, PhotoPositionXPercent / 100, PhotoPositionYPercent / 100, PhotoSizePercent, MessageSizePercent,
         Duration, MessageStyle, MessageEntranceAnimation, MessageExitAnimation, MessageBackgroundColor,

@@ -36,7 +36,7 @@ namespace BelriNix.Player.Windows.YouTube
         private string? _lastPlaylistItemVideoId;
         private int? _lastPlaylistItemIndex;
         private int? _lastVolume;
-        private ScreenFillMode _lastFillMode = ScreenFillMode.FitCover;
+        private ScreenFillMode _lastFillMode = ScreenFillMode.UniformToFill;
         private CropFocus _lastCropFocus;
         private bool _initialized;
         private bool _disposed;
@@ -162,7 +162,7 @@ namespace BelriNix.Player.Windows.YouTube
         public async Task SetLayoutAsync(ScreenFillMode fillMode, CropFocus focus, CancellationToken cancellationToken)
         {
             await SendCommandAsync(
-                YouTubeCommand.Create("setLayout", new { fillMode = fillMode.ToString(), cropFocus = focus.ToString() }),
+                YouTubeCommand.Create("setLayout", new { mode = fillMode.ToString(), focus = focus.ToString() }),
                 cancellationToken).ConfigureAwait(true);
             _lastFillMode = fillMode;
             _lastCropFocus = focus;
@@ -246,10 +246,10 @@ namespace BelriNix.Player.Windows.YouTube
             {
                 await SendCommandAsync(YouTubeCommand.Create("setVolume", new { volume = _lastVolume.Value }), cancellationToken).ConfigureAwait(true);
             }
-            // Layout is always replayed; before any SetLayoutAsync it uses FitCover and the
+            // Layout is always replayed; before any SetLayoutAsync it uses UniformToFill and the
             // default CropFocus.
             await SendCommandAsync(
-                YouTubeCommand.Create("setLayout", new { fillMode = _lastFillMode.ToString(), cropFocus = _lastCropFocus.ToString() }),
+                YouTubeCommand.Create("setLayout", new { mode = _lastFillMode.ToString(), focus = _lastCropFocus.ToString() }),
                 cancellationToken).ConfigureAwait(true);
             // Playback is resumed from the start of the content; the previous position is not
             // restored.

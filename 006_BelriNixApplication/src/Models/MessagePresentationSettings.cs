@@ -27,6 +27,9 @@ public sealed record MessagePresentationSettings(
     int CornerRadius = 18,
     int Padding = 24)
 {
+    /// <summary>The default position label of a message and its photo.</summary>
+    public const string CenterPosition = "Centro da tela";
+
     public static IReadOnlyList<string> Styles { get; } =
         ["Elegante", "Discreto", "Destaque", "Transparente"];
 

@@ -32,7 +32,8 @@ public interface ITemplateItemRepository
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Returns one page of template plays matching the query; SponsorId and Status do not apply.
+    /// Returns one page of template plays matching the query. SponsorId does not apply, and every
+    /// template play counts as completed, so any other Status matches none.
     /// </summary>
     Task<TemplatePlaybackPage> QueryPlaybackHistoryAsync(PlaybackQuery query, CancellationToken cancellationToken = default);
 

@@ -23,6 +23,21 @@ public sealed record LogoPresentationSettings(
     bool IsEnabled = true)
 {
     /// <summary>
+    /// The choices the personalization editor lists: logo variants as BrandOverlayWindow reads them,
+    /// and the Portuguese labels that PersonalizationViewModel maps to the enums and BrandOverlayWindow
+    /// compares.
+    /// </summary>
+    public static IReadOnlyList<string> LogoIds { get; } = ["complete", "light", "dark", "symbol", "reduced"];
+    public static IReadOnlyList<string> Movements { get; } =
+        ["Sem movimento", "Entrada suave", "Deslizar horizontal", "Deslizar vertical", "Flutuar", "Atravessar a tela", "Quicar", "Aparecer e desaparecer", "Pulsar"];
+    public static IReadOnlyList<string> Effects { get; } =
+        ["Sem efeito", "Piscar suave", "Pulso de opacidade", "Pulso de escala", "Brilho suave", "Rotação suave", "Aparecer", "Desaparecer", "Balançar"];
+    public static IReadOnlyList<string> Speeds { get; } = ["Lenta", "Normal", "Rápida"];
+    public static IReadOnlyList<string> MovementDirections { get; } =
+        ["Automática", "Esquerda para direita", "Direita para esquerda", "Cima para baixo", "Baixo para cima"];
+    public static IReadOnlyList<string> VisibilityModes { get; } = ["Sempre", "Temporizada"];
+
+    /// <summary>
     /// Returns the same instance when every check passes, so it can be chained; throws
     /// ArgumentOutOfRangeException on the first bad value.
     /// </summary>
