@@ -120,7 +120,12 @@ public sealed class NetlifySignedLicenseStateValidator
 
         if (!TryValidateResponse(response, state.InstallationId, now, out var validated, out var error))
         {
-            return Reject(state, now, error ?? "Token de licença armazenado é inválido.");
+            // A stored token whose signature does not verify is a signature failure, which
+            // ApplyValidationFailure keeps visible behind a later network reason.
+            var rejected = Reject(state, now, error ?? "Token de licença armazenado é inválido.");
+            return error is "Assinatura da licença inválida." or "Assinatura mal formada."
+                ? rejected with { Status = LicenseStatus.SignatureFailed }
+                : rejected;
         }
 
         // After TryValidateResponse succeeds, Status can only be ACTIVE or BLOCKED, so anything

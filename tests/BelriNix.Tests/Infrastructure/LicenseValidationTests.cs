@@ -33,7 +33,7 @@ public sealed class LicenseValidationTests : IDisposable
     [InlineData("refusing", LicenseStatus.NotConfigured, "recusou a consulta (403)")]
     [InlineData("forged", LicenseStatus.NotConfigured, "Assinatura da licença inválida.")]
     [InlineData("unreachable", LicenseStatus.NotConfigured, "(HttpRequestException)")]
-    [InlineData("tampered", LicenseStatus.Rejected, "recusou a consulta (403)")]
+    [InlineData("tampered", LicenseStatus.SignatureFailed, "recusou a consulta (403)")]
     public async Task A_refusing_a_forged_or_an_unreachable_server_or_a_tampered_database_leaves_no_licence(string server, LicenseStatus status, string reason)
     {
         var installation = Guid.NewGuid();
