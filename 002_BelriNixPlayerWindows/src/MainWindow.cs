@@ -62,7 +62,8 @@ public sealed class MainWindow : Window
     private LocalTemplateItem? _currentTemplate;
     private PartnerLogo? _partnerLogo;
     private DateTimeOffset _nextLogoAt;
-    private bool _logoTestActive, _messageActive, _youTubeReady, _operatorDrives, _released;
+    private bool _logoTestActive, _messageActive, _youTubeReady, _operatorDrives, _released, _shown;
+    private Guid? _lastPartnerLogoId;
     private long _lastSequence;
     private int _volume;
     private string _youTubeStatus = "loading";
@@ -111,10 +112,17 @@ public sealed class MainWindow : Window
     public int? CurrentYouTubePlaylistIndex { get; private set; }
     public Guid? CurrentSponsorId => _currentSponsor?.Id;
 
+    /// <summary>
+    /// Loaded and not yet released. Plain fields, so the remote support and message threads can
+    /// read it through AdminInteractionService.IsScreenRunning; WPF's IsLoaded throws off the UI thread.
+    /// </summary>
+    public new bool IsLoaded => _shown && !_released;
+
     private LocalGeneralSettings General => _configuration.General;
 
     private async void OnLoaded(object sender, RoutedEventArgs args)
     {
+        _shown = true;
         try
         {
             ApplyOutputPlacement();
@@ -215,6 +223,8 @@ public sealed class MainWindow : Window
 
     public async Task SetMutedAsync(bool muted, CancellationToken token)
     {
+        // The remote set-muted command arrives on a worker thread.
+        if (!Dispatcher.CheckAccess()) { await Dispatcher.InvokeAsync(() => SetMutedAsync(muted, token)).Task.Unwrap(); return; }
         if (_source == ScreenSource.YouTube && _youTubeReady) await _youTube!.SetVolumeAsync(muted ? 0 : _volume, token);
         else if (_source == ScreenSource.Iptv && _setIptvMuted is { } setMuted) await setMuted(muted).WaitAsync(token);
         // The sponsor loop builds its next player with the new audio setting.
@@ -551,7 +561,8 @@ public sealed class MainWindow : Window
         // YouTube waits under the sponsor and live TV goes silent; both come back after it.
         var resume = _youTubeReady && _youTubeStatus == "playing";
         var liveTv = IsMuted ? null : _setIptvMuted;
-        if (resume) await _youTube!.PauseAsync(linked.Token);
+        // The screen takes playback over, or the mini-player's next state would resume YouTube under the sponsor.
+        if (resume) { TakeScreenAuthority(); await _youTube!.PauseAsync(linked.Token); }
         if (liveTv is not null) await liveTv(true);
         try
         {
@@ -768,7 +779,8 @@ public sealed class MainWindow : Window
 
     /// <summary>
     /// Each second: the templates due on YouTube and live TV (the LED loop places its own), and the
-    /// partner logo rotation.
+    /// partner logo rotation: each logo stays its own duration, then the brand logo returns for the
+    /// rotation's interval before the next one.
     /// </summary>
     private void OnClockTick(object? sender, EventArgs args)
     {
@@ -777,16 +789,25 @@ public sealed class MainWindow : Window
             _ = ShowTemplatesSafelyAsync(due);
         var rotation = General.PartnerLogos;
         if (_logoTestActive || rotation is not { Enabled: true } || now < _nextLogoAt) return;
+        if (_partnerLogo is { } shown)
+        {
+            (_lastPartnerLogoId, _partnerLogo) = (shown.Id, null);
+            _brand?.UpdateSettings(BrandSettings());
+            _nextLogoAt = now.AddSeconds(rotation.IntervalSeconds);
+            return;
+        }
         var logos = rotation.Items.Where(logo => logo.IsActive && File.Exists(logo.ImagePath)).ToArray();
         if (logos.Length == 0) return;
-        _partnerLogo = logos[(Array.FindIndex(logos, logo => logo.Id == _partnerLogo?.Id) + 1) % logos.Length];
+        _partnerLogo = logos[(Array.FindIndex(logos, logo => logo.Id == _lastPartnerLogoId) + 1) % logos.Length];
         _brand?.UpdateSettings(BrandSettings());
-        _nextLogoAt = now.AddSeconds(rotation.IntervalSeconds);
+        _nextLogoAt = now.AddSeconds(_partnerLogo.DurationSeconds);
     }
 
     /// <summary>Shows the message over the screen for its duration, with the QR code hidden meanwhile.</summary>
     public async Task ShowSpecialMessageAsync(SpecialScreenMessage message)
     {
+        // Approved portal messages arrive on the message coordinator's worker thread.
+        if (!Dispatcher.CheckAccess()) { await Dispatcher.InvokeAsync(() => ShowSpecialMessageAsync(message)).Task.Unwrap(); return; }
         var logo = General.LogoPath is { Length: > 0 } path && File.Exists(path)
             ? path
             : Path.Combine(AppContext.BaseDirectory, "Assets", "branding", "norrovio-player-logo.png");

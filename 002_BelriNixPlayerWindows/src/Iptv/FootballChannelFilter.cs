@@ -80,11 +80,11 @@ public static class FootballChannelFilter
             return KeepBestQuality(channels);
         }
 
-        // For any other quality label, "Econômico" aims at HD (200) and everything else aims at
-        // FHD (300). Within each channel, a variant with a known quality comes first. Next come
+        // For any other quality label, "Econômico" and the live TV tab's "HD" aim at HD (200) and
+        // everything else aims at FHD (300). Within each channel, a variant with a known quality comes first. Next come
         // variants at or below the target, highest first, then the lowest variant above it.
         // Example: with target 300, scores 405, 305 and 200 pick the 305 variant.
-        var target = quality == "Econômico" ? 200 : 300;
+        var target = quality is "Econômico" or "HD" ? 200 : 300;
         return channels
             .GroupBy(c => ChannelIdentity(c.Name), StringComparer.Ordinal)
             .Select(group => group

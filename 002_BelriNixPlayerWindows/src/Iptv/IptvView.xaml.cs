@@ -635,6 +635,14 @@ public partial class IptvView : UserControl, IAsyncDisposable
             var selectedSource = _client.CreatePlaybackUri(connection, channel.StreamId, preferredExtension);
 
             _currentChannel = channel;
+            // The preview surface gets the player before it starts, so LibVLC never opens a
+            // window of its own for the first channel.
+            await _player.InitializeAsync(token);
+            if (_viewModel.ActiveScreenSource != ScreenSource.Iptv)
+            {
+                EnsurePreviewSurfaceReady();
+            }
+
             await _player.PlayAsync(selectedSource, token);
             StatusText.Text = $"Preparando {channel.Name} • áudio desligado";
 
@@ -655,6 +663,12 @@ public partial class IptvView : UserControl, IAsyncDisposable
             if (_player.HasActiveChannel)
             {
                 _healthTimer.Start();
+                // The channel heads the "Recentes" list, which keeps 20; the save is not awaited,
+                // so a disk fault never stops the channel.
+                _recentIds.Remove(channel.StreamId);
+                _recentIds.Insert(0, channel.StreamId);
+                _recentIds = _recentIds.Take(20).ToList();
+                _ = SavePreferencesAsync();
             }
         }
         catch (OperationCanceledException)
@@ -682,6 +696,12 @@ public partial class IptvView : UserControl, IAsyncDisposable
                     SetPlayerState("Falha ao abrir canal", "Confira o vídeo aqui antes de exibir novamente.", true);
                     StatusText.Text = "Falha ao abrir o canal.";
                     break;
+            }
+
+            // A remote request gets the failure itself, so the panel sees it as failed.
+            if (reportFailure)
+            {
+                throw;
             }
         }
         finally

@@ -609,6 +609,8 @@ public sealed class RemoteSupportService : IAsyncDisposable
             SetResult(command.Id, applied ? "applied" : "failed");
             return;
         }
+        // The Agent's kinds are carried out by the Agent, never by the player.
+        if (command.Kind is "agent-diagnose" or "device-restart" or "agent-recover-player") { System.Diagnostics.Trace.TraceWarning("REMOTE_COMMAND_AGENT_KIND_REFUSED: {0}", command.Kind); SetResult(command.Id, "failed"); return; }
         SetResult(command.Id, "executing");
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
         deadline.CancelAfter(TimeSpan.FromSeconds(45));

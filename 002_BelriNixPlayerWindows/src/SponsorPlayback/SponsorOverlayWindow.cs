@@ -40,6 +40,8 @@ public sealed class SponsorOverlayWindow : Window
         _root.Children.Add(VideoView);
         _root.Children.Add(_still);
         Content = _root;
+        // Closing the screen closes its owned windows; CloseSafely must not close this one again.
+        Closed += (_, _) => _lifecycle.Close();
     }
 
     public VideoView VideoView { get; } = new();

@@ -184,6 +184,8 @@ public sealed class YouTubeBrowserView : UserControl
                 {
                     var position = await _viewModel.GetCurrentYouTubePositionOnScreenAsync();
                     await core.ExecuteScriptAsync(FormattableString.Invariant($"(() => {{ const v = document.querySelector('video'); if (v) v.currentTime = {position}; }})()"));
+                    // The position read above predates the jump; sent now, it would seek the screen back.
+                    return;
                 }
             }
             await _viewModel.UpdateMiniPlayerStateAsync(root.GetProperty("url").GetString() ?? "", root.GetProperty("title").GetString(),
