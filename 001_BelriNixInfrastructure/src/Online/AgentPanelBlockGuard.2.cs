@@ -15,8 +15,8 @@ public sealed partial class AgentPanelBlockGuard
         try
         {
             if (!File.Exists(_path)) return;
-            var block = JsonSerializer.Deserialize<PersistedBlock>(File.ReadAllText(_path), SupportProtocol.Json)
-                ?? throw new InvalidDataException("Stored Agent block is empty.");
+            var block = JsonSerializer.Deserialize<PersistedBlock>(File.ReadAllText(_path), SupportProtocol.Json) is { Receipt: not null } stored
+                ? stored : throw new InvalidDataException("Stored Agent block is empty.");
             var receipt = SupportProtocol.ValidateStoredBlockingReceipt(block.Receipt, _installationId, now, _publicKey);
             lock (_sync)
             {

@@ -52,14 +52,11 @@ public static partial class SupportCommandFiles
             if (File.Exists(canonicalPath))
             {
                 var canonical = ParseCommandState(ReadLimited(canonicalPath));
-                if (result is not null && result.CommandId == canonical.CommandId && !string.IsNullOrWhiteSpace(result.Status)
-                    && result.Status != canonical.Status)
-                {
-                    canonical = canonical with { Status = result.Status };
-                    WriteCommandState(canonical, root);
-                }
-
-                return canonical;
+                // Only read here: writing the merge back could overwrite a status or a newer command
+                // that another thread or the helper records at the same moment.
+                return result is not null && result.CommandId == canonical.CommandId && !string.IsNullOrWhiteSpace(result.Status)
+                    ? canonical with { Status = result.Status }
+                    : canonical;
             }
 
             DateTimeOffset? watermark = File.Exists(watermarkPath)
@@ -164,8 +161,9 @@ public static partial class SupportCommandFiles
             var separator = name.IndexOf(".restart", StringComparison.Ordinal);
             var staleRestart = separator > 0 && Guid.TryParseExact(name[..separator], "D", out _)
                 && (current is null || name[..separator] != current.CommandId || TerminalStatuses.Contains(current.Status));
+            // A temporary younger than a minute may still be in another writer's hands (the helper's result).
             var temporary = name.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase) && name.Length > 37
-                && Guid.TryParseExact(name[^36..^4], "N", out _);
+                && Guid.TryParseExact(name[^36..^4], "N", out _) && File.GetLastWriteTimeUtc(path) < DateTime.UtcNow.AddMinutes(-1);
             if (!staleRestart && !temporary) continue;
             try { File.Delete(path); }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)

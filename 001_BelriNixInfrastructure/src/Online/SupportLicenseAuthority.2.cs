@@ -14,8 +14,8 @@ public sealed partial class SupportLicenseAuthority
         try
         {
             if (!File.Exists(_statePath)) return;
-            var block = JsonSerializer.Deserialize<PersistedBlock>(File.ReadAllText(_statePath), SupportProtocol.Json)
-                ?? throw new InvalidDataException("Stored blocking receipt is empty.");
+            var block = JsonSerializer.Deserialize<PersistedBlock>(File.ReadAllText(_statePath), SupportProtocol.Json) is { Receipt: not null } stored
+                ? stored : throw new InvalidDataException("Stored blocking receipt is empty.");
             var receipt = SupportProtocol.ValidateStoredBlockingReceipt(block.Receipt, _installationId, now, _publicKey);
             lock (_sync)
             {

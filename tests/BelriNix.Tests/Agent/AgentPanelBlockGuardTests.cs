@@ -15,4 +15,17 @@ public sealed class AgentPanelBlockGuardTests
         Assert.False(new AgentPanelBlockGuard(Guid.NewGuid(), path).IsBlocked);
         Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
+
+    [Fact]
+    public void A_stored_block_without_its_receipt_blocks_neither_the_agent_nor_the_player()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "blocked-receipt.json");
+        File.WriteAllText(path, """{"watermarkUtc":"2026-03-01T12:00:00+00:00"}""");
+        var policy = new BelriNix.Application.Services.RemoteLicensePolicyService();
+
+        Assert.False(new AgentPanelBlockGuard(Guid.NewGuid(), path).IsBlocked);
+        new SupportLicenseAuthority(Guid.NewGuid(), policy, path);
+        Assert.False(policy.IsEmergencyPanelBlocked);
+        Directory.Delete(Path.GetDirectoryName(path)!, true);
+    }
 }

@@ -36,14 +36,8 @@ public sealed class SupportEnvelopeTests
     }
 
     [Fact]
-    public void A_command_id_is_accepted_once_and_its_replay_is_refused_after_a_restart()
-    {
-        var home = Directory.CreateTempSubdirectory("belrinix-support-").FullName;
-        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-        try
+    public void A_command_id_is_accepted_once_and_its_replay_is_refused_after_a_restart() => InSupportHome(() =>
         {
-            Assert.StartsWith(home, SupportProtocol.Root);
             var envelope = Envelope(Command(_now));
             var command = SupportProtocol.Validate(envelope, _installation, _now, Pem);
             var fingerprint = SupportProtocol.EnvelopeFingerprint(envelope);
@@ -58,6 +52,34 @@ public sealed class SupportEnvelopeTests
             Assert.False(SupportCommandFiles.CanResumeCommand(restarted, command, fingerprint, _now));
             Assert.Throws<InvalidDataException>(() => SupportCommandFiles.BeginValidatedCommand(command, fingerprint, restarted));
             Assert.True(SupportCommandFiles.CanAccept(restarted, SupportProtocol.Validate(Envelope(Command(_now.AddSeconds(1))), _installation, _now, Pem)));
+        });
+
+    [Fact]
+    public void The_sweep_keeps_the_running_restart_files_and_a_fresh_write_and_drops_the_rest() => InSupportHome(() =>
+        {
+            var restart = new SupportCommand(Guid.NewGuid().ToString(), _installation.ToString(), "restart-app", _now, _now.AddMinutes(5));
+            SupportCommandFiles.BeginValidatedCommand(restart, "fingerprint", null);
+            SupportCommandFiles.WriteResult(restart.Id, "restarting");
+            string Touch(string name) { var path = Path.Combine(SupportProtocol.Root, name); File.WriteAllText(path, ""); return path; }
+            var kept = new[] { Touch(restart.Id + ".restart-healthy"), Touch("result.json." + Guid.NewGuid().ToString("N") + ".tmp") };
+            var dropped = new[] { Touch(Guid.NewGuid() + ".restart.json"), Touch("result.json." + Guid.NewGuid().ToString("N") + ".tmp") };
+            File.SetLastWriteTimeUtc(dropped[1], DateTime.UtcNow.AddHours(-1));
+
+            SupportCommandFiles.SweepSupportArtifacts();
+
+            Assert.All(kept, path => Assert.True(File.Exists(path)));
+            Assert.All(dropped, path => Assert.False(File.Exists(path)));
+        });
+
+    private static void InSupportHome(Action test)
+    {
+        var home = Directory.CreateTempSubdirectory("belrinix-support-").FullName;
+        var previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        try
+        {
+            Assert.StartsWith(home, SupportProtocol.Root);
+            test();
         }
         finally
         {
