@@ -365,7 +365,7 @@ public sealed class MainWindow : Window
                 case "ended" or "error":
                     if (message.Name == "error") Trace.TraceWarning("SCREEN_YOUTUBE_PLAYER_ERROR");
                     _youTubeStatus = "ended";
-                    await OnVideoEndedAsync(_lifetime.Token);
+                    await OnVideoEndedAsync(message.Name == "error", _lifetime.Token);
                     break;
             }
         }
@@ -378,16 +378,16 @@ public sealed class MainWindow : Window
     /// <summary>
     /// While the preview drives, the mini-player is asked for the next video. Otherwise the screen
     /// goes on by itself: a playlist continues in the page, a single video gives way to the next
-    /// upcoming one, or starts over when repeat is on.
+    /// upcoming one, or starts over when repeat is on; a video that failed is not started over.
     /// </summary>
-    private async Task OnVideoEndedAsync(CancellationToken token)
+    private async Task OnVideoEndedAsync(bool failed, CancellationToken token)
     {
         if (_operatorDrives)
         {
             NextVideoRequested?.Invoke(this, EventArgs.Empty);
             return;
         }
-        if (CurrentYouTubePlaylistId is not null || await PlayNextUpcomingAsync(token) || !_configuration.YouTube.Repeat) return;
+        if (CurrentYouTubePlaylistId is not null || await PlayNextUpcomingAsync(token) || failed || !_configuration.YouTube.Repeat) return;
         await _youTube!.SeekAsync(0, token);
         await _youTube.PlayAsync(token);
     }
