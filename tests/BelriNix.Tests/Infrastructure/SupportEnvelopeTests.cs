@@ -35,6 +35,17 @@ public sealed class SupportEnvelopeTests
         Assert.Equal("Invalid command signature.", Assert.Throws<InvalidDataException>(() => SupportProtocol.Validate(Envelope(Command(_now)), _installation, _now)).Message);
     }
 
+    /// <summary>
+    /// RemoteSupportService takes the WPF window, so its command dispatch is followed through
+    /// SupportProtocol.Validate, which it calls first.
+    /// </summary>
+    [Fact]
+    public void A_signed_command_of_an_unknown_kind_is_refused()
+    {
+        Assert.Equal("set-muted", SupportProtocol.Validate(Envelope(Command(_now)), _installation, _now, Pem).Kind);
+        Assert.Throws<InvalidDataException>(() => SupportProtocol.Validate(Envelope(Command(_now) with { Kind = "format-disk" }), _installation, _now, Pem));
+    }
+
     [Fact]
     public void A_command_id_is_accepted_once_and_its_replay_is_refused_after_a_restart() => InSupportHome(() =>
         {
