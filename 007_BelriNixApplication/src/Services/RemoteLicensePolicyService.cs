@@ -34,14 +34,16 @@ public sealed class RemoteLicensePolicyService : ILicensePolicyService
     }
 
     /// <summary>
-    /// Clears the blocks only for a verified, active licence signed after the block was issued and
-    /// not later than now; returns whether no block is left.
+    /// Clears the blocks only for a verified, active licence signed after the block was issued,
+    /// not later than now, and whose deadline (offline grace, else validity) is still ahead;
+    /// returns whether no block is left.
     /// </summary>
     public bool TryClearEmergencyPanelBlock(LicenseState state,DateTimeOffset now)
     {
         lock(_sync)
         {
-            if(state.Status!=LicenseStatus.Active||!state.IsSignatureVerified||state.SignedIssuedAtUtc is not {} signedAt||signedAt>now)
+            if(state.Status!=LicenseStatus.Active||!state.IsSignatureVerified||state.SignedIssuedAtUtc is not {} signedAt||signedAt>now
+               ||(state.OfflineGraceUntilUtc??state.ValidUntilUtc) is not {} deadline||deadline<=now)
                 return _panelBlockIssuedAtUtc is null&&!_localClockBlocked;
             if(_panelBlockIssuedAtUtc is {} blockedAt&&signedAt<=blockedAt)return false;
             _panelBlockIssuedAtUtc=null;
@@ -56,10 +58,10 @@ public sealed class RemoteLicensePolicyService : ILicensePolicyService
     public void ApplyLocalClockBlock(){lock(_sync)_localClockBlocked=true;}
 
     /// <summary>
-    /// Only these three statuses restrict features; any other status leaves every capability
-    /// allowed.
+    /// These three statuses restrict features, and so does an emergency or local clock block while
+    /// it is in force; otherwise every capability stays allowed.
     /// </summary>
-    private static bool IsRestricted(LicenseState state)=>state.Status is LicenseStatus.Suspended or LicenseStatus.Expired or LicenseStatus.Revoked;
+    private bool IsRestricted(LicenseState state)=>IsEmergencyPanelBlocked||state.Status is LicenseStatus.Suspended or LicenseStatus.Expired or LicenseStatus.Revoked;
     /// <summary>
     /// Opening the app, sponsors, messages, backup, diagnostics and the licence screen stay
     /// available even under restriction.

@@ -7,10 +7,11 @@ public sealed class RemoteLicensePolicyServiceTests
 {
     private static readonly DateTimeOffset Now = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
 
-    private static LicenseState State(LicenseStatus status, bool verified, int signedMinutesAgo) =>
+    private static LicenseState State(LicenseStatus status, bool verified, int signedMinutesAgo, int validMinutesAhead = 60) =>
         LicenseState.NotConfiguredFor(Guid.NewGuid(), Guid.NewGuid(), Now) with
         {
-            Status = status, IsSignatureVerified = verified, SignedIssuedAtUtc = Now.AddMinutes(-signedMinutesAgo)
+            Status = status, IsSignatureVerified = verified, SignedIssuedAtUtc = Now.AddMinutes(-signedMinutesAgo),
+            ValidUntilUtc = Now.AddMinutes(validMinutesAhead)
         };
 
     [Theory]
@@ -40,5 +41,27 @@ public sealed class RemoteLicensePolicyServiceTests
 
         Assert.False(policy.TryClearEmergencyPanelBlock(State(LicenseStatus.Active, false, 1), Now));
         Assert.True(policy.IsEmergencyPanelBlocked);
+        Assert.False(policy.CanStartDisplay(State(LicenseStatus.Active, true, 1)));
+    }
+
+    [Fact]
+    public void Block_in_force_restricts_an_active_licence_until_a_newer_lease_within_its_deadline_clears_it()
+    {
+        var policy = new RemoteLicensePolicyService();
+        var active = State(LicenseStatus.Active, true, 5);
+        Assert.True(policy.CanStartDisplay(active));
+        policy.ApplyEmergencyPanelBlock(Now.AddMinutes(-10));
+
+        Assert.False(policy.CanStartDisplay(active));
+        Assert.False(policy.CanUseRemoteControl(active));
+        Assert.False(policy.CanCreateSchedule(active));
+        Assert.True(policy.GetCurrentRestrictions(active).HasRestrictions);
+
+        Assert.False(policy.TryClearEmergencyPanelBlock(State(LicenseStatus.Active, true, 5, validMinutesAhead: 0), Now));
+        Assert.False(policy.CanStartDisplay(active));
+
+        Assert.True(policy.TryClearEmergencyPanelBlock(active, Now));
+        Assert.True(policy.CanStartDisplay(active));
+        Assert.Same(LicenseRestrictions.None, policy.GetCurrentRestrictions(active));
     }
 }
