@@ -20,7 +20,11 @@ public sealed class AdminViewModel : ObservableObject
     private string _logoPath = ""; private int _volume = 50; private int _defaultDuration = 20; private int _defaultInterval = 180; private int _templateDuration = 7; private int _unifiedVideoInterval = 110; private int _templatesBetweenVideos = 1; private bool _autoPlay = true; private bool _repeat = true; private bool _showLogoDuringSponsors; private bool _unifiedPlaybackEnabled; private bool _isScreenMuted; private double _progress; private double _logoOpacity = 1d; private double _safeAreaPercent = 5d; private ScreenFillMode _youtubeFillMode = ScreenFillMode.Fill; private CropFocus _cropFocus = CropFocus.Center;
     private SponsorItemViewModel? _selected;
     private readonly DispatcherTimer _previewTimer;
-    private TemplateVideoViewportSettings _templateVideoViewport = TemplateVideoViewportSettings.Default;
+    /// <summary>
+    /// The template video area is the one Personalização holds, not a copy loaded at start, so
+    /// "Salvar configurações" never undoes what Personalização saved, nor the reverse.
+    /// </summary>
+    private TemplateVideoViewportSettings _templateVideoViewport { get => Personalization.TemplateVideoViewport; set => Personalization.TemplateVideoViewport = value; }
     private TemplateWindowSettings _templateWindow = TemplateWindowSettings.Default;
     private int _templateViewportReferenceWidth = 1920;
     private int _templateViewportReferenceHeight = 1080;
@@ -42,6 +46,9 @@ public sealed class AdminViewModel : ObservableObject
         // The media counts depend on the visible logo counts, so changes there must refresh the
         // client totals.
         PartnerLogos.PropertyChanged+=(_,args)=>{if(args.PropertyName is nameof(PartnerLogosViewModel.VisibleLogoCount)or nameof(PartnerLogosViewModel.VisibleActiveLogoCount))RaiseMediaCenter();};
+        // An area changed or loaded in Personalização refreshes the pixel fields and the black
+        // removal fields shown here.
+        Personalization.PropertyChanged+=(_,args)=>{if(args.PropertyName==nameof(PersonalizationViewModel.TemplateViewportXPercent)){UpdateTemplateViewportReferenceResolution();Raise(nameof(TemplateBlackRemovalThreshold));Raise(nameof(TemplateBlackRemovalFeather));Raise(nameof(TemplateVideoPerformanceMode));}};
         // Playback control exists only when the service provides monitoring. Otherwise it stays
         // null.
         if(_service.PlaybackMonitoring is { } monitoring)PlaybackControl=new(monitoring,ui,()=>Sponsors.ToArray(),()=>TemplateItems.ToArray());

@@ -367,6 +367,12 @@ public sealed class PersonalizationViewModel : ObservableObject
         set { _templateVideoViewport = _templateVideoViewport with { ViewportHeight = Math.Clamp(value / 100, .05, 1 - _templateVideoViewport.ViewportY) }; RaiseTemplateViewport(); }
     }
 
+    /// <summary>
+    /// The one in-memory template video area, which Configurações edits too, so that neither tab's
+    /// save writes back an older copy over what the other saved.
+    /// </summary>
+    internal TemplateVideoViewportSettings TemplateVideoViewport { get => _templateVideoViewport; set { _templateVideoViewport = value; RaiseTemplateViewport(); } }
+
     public double PreviewTemplateViewportLeft => 960 * _templateVideoViewport.ViewportX;
     public double PreviewTemplateViewportTop => 540 * _templateVideoViewport.ViewportY;
     public double PreviewTemplateViewportWidth => 960 * _templateVideoViewport.ViewportWidth;
