@@ -482,7 +482,8 @@ public sealed class AdminViewModel : ObservableObject
         await ReloadAsync();await ReloadTemplatesAsync();
         // Older settings without a global viewport take it from the lowest-ordered template. When
         // there are no templates, the default is used. Templates must be loaded first, which is
-        // why this follows ReloadTemplatesAsync.
+        // why this follows ReloadTemplatesAsync. Personalization.LoadAsync below reloads the same
+        // shared area, and its fallback for older settings is the one that stays.
         LoadTemplateVideoViewport(general.TemplateVideoViewport??LegacyTemplateVideoViewport());
         LoadTemplateWindow(general.TemplateWindow??TemplateWindowSettings.Default);
         if(License is not null)await License.LoadAsync();
@@ -856,13 +857,13 @@ public sealed class AdminViewModel : ObservableObject
                 // An existing profile keeps its other fields and only has metrics, safe area,
                 // layouts and logo placement replaced.
                 profiles[bounds.DeviceName] = profiles.TryGetValue(bounds.DeviceName,out var current)
-                    ? current with { Metrics=metrics, SafeAreaPercent=SafeAreaPercent, Layouts=layouts, LogoPlacement=LogoPlacement }
-                    : new MonitorDisplayProfile(metrics,SafeAreaPercent,layouts,LogoPlacement);
+                    ? current with { Metrics=metrics, SafeAreaPercent=SafeAreaPercent, Layouts=layouts, LogoPlacement=previous.LogoPlacement }
+                    : new MonitorDisplayProfile(metrics,SafeAreaPercent,layouts,previous.LogoPlacement);
                 profiles[bounds.DeviceName].Validate();
             }
             var templateViewport=_templateVideoViewport.Validate();
             var templateWindow=_templateWindow.Validate();
-            var general=previous with{DefaultDurationSeconds=DefaultDuration,DefaultIntervalSeconds=DefaultInterval,TemplateDisplaySeconds=TemplateDuration,TemplateIntervalSeconds=TemplateInterval,TemplateVideoViewport=templateViewport,TemplateWindow=templateWindow,MonitorDeviceName=SelectedMonitor,TemplateName=SelectedTemplate,LogoPath=LogoPath,LogoOpacity=LogoOpacity,LogoPlacement=LogoPlacement,ShowLogoDuringSponsors=ShowLogoDuringSponsors,MonitorProfiles=profiles,UnifiedPlayback=new UnifiedPlaybackSettings(UnifiedPlaybackEnabled,UnifiedVideoInterval,TemplatesBetweenVideos),LedOutput=screen,DisplayOutput=displayOutput};
+            var general=previous with{DefaultDurationSeconds=DefaultDuration,DefaultIntervalSeconds=DefaultInterval,TemplateDisplaySeconds=TemplateDuration,TemplateIntervalSeconds=TemplateInterval,TemplateVideoViewport=templateViewport,TemplateWindow=templateWindow,MonitorDeviceName=SelectedMonitor,TemplateName=SelectedTemplate,LogoPath=LogoPath,ShowLogoDuringSponsors=ShowLogoDuringSponsors,MonitorProfiles=profiles,UnifiedPlayback=new UnifiedPlaybackSettings(UnifiedPlaybackEnabled,UnifiedVideoInterval,TemplatesBetweenVideos),LedOutput=screen,DisplayOutput=displayOutput};
             // This runs before saving, so invalid interval combinations never reach storage. The
             // exception is shown as a message.
             general.ValidatePlaybackIntervals();
