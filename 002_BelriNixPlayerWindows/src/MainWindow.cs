@@ -60,6 +60,7 @@ public sealed class MainWindow : Window
     private Task? _sponsorLoop;
     private LocalSponsorItem? _currentSponsor;
     private LocalTemplateItem? _currentTemplate;
+    private string? _failedVideoTemplate;
     private PartnerLogo? _partnerLogo;
     private DateTimeOffset _nextLogoAt;
     private bool _logoTestActive, _messageActive, _youTubeReady, _operatorDrives, _released, _shown;
@@ -90,6 +91,8 @@ public sealed class MainWindow : Window
         Content = new Grid { Children = { _output } };
         Active = this;
         _clock.Tick += OnClockTick;
+        // Show raises SourceInitialized before it returns, so the screen counts as running at once.
+        SourceInitialized += (_, _) => _shown = true;
         Loaded += OnLoaded;
         SizeChanged += (_, _) => ApplyOutputPlacement();
         PreviewKeyDown += (_, args) => { if (args.Key == Key.Escape) AdministrationRequested?.Invoke(this, EventArgs.Empty); };
@@ -113,7 +116,7 @@ public sealed class MainWindow : Window
     public Guid? CurrentSponsorId => _currentSponsor?.Id;
 
     /// <summary>
-    /// Loaded and not yet released. Plain fields, so the remote support and message threads can
+    /// Shown and not yet released. Plain fields, so the remote support and message threads can
     /// read it through AdminInteractionService.IsScreenRunning; WPF's IsLoaded throws off the UI thread.
     /// </summary>
     public new bool IsLoaded => _shown && !_released;
@@ -122,7 +125,6 @@ public sealed class MainWindow : Window
 
     private async void OnLoaded(object sender, RoutedEventArgs args)
     {
-        _shown = true;
         try
         {
             ApplyOutputPlacement();
@@ -187,18 +189,34 @@ public sealed class MainWindow : Window
 
     // ----- Configuration and state -----
 
+    /// <summary>
+    /// Takes saved settings over at once, moving the window when its source's monitor changed;
+    /// the monitor is chosen as AdminInteractionService.EnsureScreenWindowCreated chooses it.
+    /// </summary>
     public async Task ApplyConfigurationAsync(PublishedPlayerConfiguration configuration, bool updateYouTubeContent)
     {
+        var device = MonitorDeviceName(configuration);
+        var moved = device != MonitorDeviceName(_configuration);
         _configuration = configuration;
         _plan.Configuration = configuration;
         if (configuration.General.PartnerLogos is not { Enabled: true } && !_logoTestActive) _partnerLogo = null;
         _brand?.UpdateSettings(BrandSettings());
         _templates?.UpdateWindowSettings(configuration.General.TemplateWindow ?? TemplateWindowSettings.Default);
+        if (moved && (System.Windows.Forms.Screen.AllScreens.FirstOrDefault(x => x.DeviceName == device) ?? System.Windows.Forms.Screen.PrimaryScreen) is { } target)
+        {
+            WindowState = WindowState.Normal;
+            (Left, Top, Width, Height) = (target.Bounds.Left, target.Bounds.Top, target.Bounds.Width, target.Bounds.Height);
+            PositionOnPhysicalMonitor(target.Bounds);
+        }
         ApplyOutputPlacement();
         if (_source != ScreenSource.YouTube || !_youTubeReady) return;
         await ApplyYouTubeLayoutAsync(_lifetime.Token);
         if (updateYouTubeContent) await LoadYouTubeContentAsync(configuration.YouTube, _lifetime.Token);
     }
+
+    /// <summary>The sponsor loop's monitor is the LED output's; the other sources use the general one.</summary>
+    private string? MonitorDeviceName(PublishedPlayerConfiguration configuration)
+        => _source == ScreenSource.Sponsors ? configuration.General.LedOutput?.MonitorDeviceName : configuration.General.MonitorDeviceName;
 
     /// <summary>Portal content arrived: the screen takes the new sponsors, templates and logos.</summary>
     public Task ApplyRemoteContentAsync(PublishedPlayerConfiguration configuration, CancellationToken token)
@@ -331,15 +349,17 @@ public sealed class MainWindow : Window
     {
         var layout = General.MonitorProfiles?.GetValueOrDefault(General.MonitorDeviceName)?.EffectiveLayouts.GetValueOrDefault(DisplayContentType.YouTube)
                      ?? MonitorDisplayProfile.Defaults[DisplayContentType.YouTube];
-        var mode = layout.FillMode switch
-        {
-            ScreenFillMode.Fill or ScreenFillMode.FillScreen or ScreenFillMode.FitCover => ScreenFillMode.UniformToFill,
-            ScreenFillMode.FitWithoutCropping => ScreenFillMode.Uniform,
-            ScreenFillMode.OriginalSize => ScreenFillMode.Original,
-            var other => other
-        };
-        return _youTube!.SetLayoutAsync(mode, layout.Focus, token);
+        return _youTube!.SetLayoutAsync(LayoutMode(layout.FillMode), layout.Focus, token);
     }
+
+    /// <summary>A fill mode of the settings screens in the names the players accept.</summary>
+    private static ScreenFillMode LayoutMode(ScreenFillMode mode) => mode switch
+    {
+        ScreenFillMode.Fill or ScreenFillMode.FillScreen or ScreenFillMode.FitCover => ScreenFillMode.UniformToFill,
+        ScreenFillMode.FitWithoutCropping => ScreenFillMode.Uniform,
+        ScreenFillMode.OriginalSize => ScreenFillMode.Original,
+        var other => other
+    };
 
     private async void OnYouTubeEvent(object? sender, YouTubeEventArgs args)
     {
@@ -489,9 +509,9 @@ public sealed class MainWindow : Window
         _setIptvMuted = setMuted;
         _iptvView!.MediaPlayer = mediaPlayer;
         await setMuted(IsMuted).WaitAsync(token);
-        // Layout and loading of the new surface run first; its native window is what LibVLC needs.
+        // Layout and loading of the new surface run first; LibVLC draws once it is loaded in a window.
         await Dispatcher.Yield(DispatcherPriority.Background);
-        return _iptvView.Handle != IntPtr.Zero && ReferenceEquals(_iptvView.MediaPlayer, mediaPlayer);
+        return _iptvView.IsLoaded && PresentationSource.FromVisual(_iptvView) is not null && ReferenceEquals(_iptvView.MediaPlayer, mediaPlayer);
     }
 
     /// <summary>Releases the media player back to the preview, silent again.</summary>
@@ -588,6 +608,8 @@ public sealed class MainWindow : Window
         try
         {
             var player = await EnsureSponsorPlayerAsync(turn.Token);
+            // The LED profile shapes the sponsor loop's output; a test on another source plays as it is.
+            player.Output = _source == ScreenSource.Sponsors && General.LedOutput is { } led ? led with { FillMode = LayoutMode(led.FillMode) } : null;
             _currentSponsor = item;
             _brand?.SetPlaybackState(true, item.Name);
             if (!manualTest) await RecordAsync(() => _telemetry.SponsorStartedAsync(item.Id, started, CancellationToken.None));
@@ -649,7 +671,7 @@ public sealed class MainWindow : Window
 
     /// <summary>
     /// Shows the templates one after another, the video drawn into each one's viewport meanwhile,
-    /// and records each; missing files are skipped.
+    /// and records each but a video template whose presentation failed; missing files are skipped.
     /// </summary>
     private async Task ShowTemplatesAsync(IReadOnlyList<LocalTemplateItem> items, TimeSpan duration, bool manualTest, CancellationToken token)
     {
@@ -664,6 +686,7 @@ public sealed class MainWindow : Window
                 _templates = new BroadcastTemplateOverlayWindow(this, General.TemplateWindow);
                 // The logo stays above the template each time the template reclaims the top.
                 _templates.AfterTopmostReasserted = () => _brand?.BringAboveSponsor();
+                _templates.VideoTemplatePresentationFailed = path => _failedVideoTemplate = path;
             }
             await _templates.PreloadAsync(playable.Select(item => item.ImagePath), ViewportFor(playable[0]), token);
             foreach (var item in playable)
@@ -671,12 +694,14 @@ public sealed class MainWindow : Window
                 var viewport = ViewportFor(item);
                 var started = DateTimeOffset.Now;
                 _currentTemplate = item;
+                _failedVideoTemplate = null;
                 FitVideoInto(viewport);
                 if (shown) _templates.SwapTemplate(item.ImagePath, viewport);
                 else _templates.ShowTemplate(item.ImagePath, viewport);
                 shown = true;
                 await Task.Delay(duration, token);
-                await RecordAsync(() => _telemetry.RecordTemplatePlaybackAsync(item.Id, started, DateTimeOffset.Now, manualTest));
+                if (_failedVideoTemplate != Path.GetFullPath(item.ImagePath))
+                    await RecordAsync(() => _telemetry.RecordTemplatePlaybackAsync(item.Id, started, DateTimeOffset.Now, manualTest));
             }
         }
         finally

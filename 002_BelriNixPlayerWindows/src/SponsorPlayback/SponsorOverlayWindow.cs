@@ -4,6 +4,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
+using BelriNix.Application.Models;
 using BelriNix.Player.Windows.Templates;
 using LibVLCSharp.WPF;
 
@@ -63,6 +64,30 @@ public sealed class SponsorOverlayWindow : Window
         _guard.EnsureAccess();
         OutputOverlayGeometry.Apply(this, _owner);
         return OverlayBoundsCalculator.FromMonitorRectangle((int)Left, (int)Top, (int)(Left + Width), (int)(Top + Height));
+    }
+
+    /// <summary>
+    /// The LED profile's background colour, and for a still image its fill mode, focus, rotation and
+    /// mirroring (the video takes them from LibVLC); null gives back black and Uniform.
+    /// </summary>
+    public void ApplyOutput(LedOutputProfile? output)
+    {
+        _guard.EnsureAccess();
+        _root.Background = Background = output is null ? Brushes.Black : new SolidColorBrush((Color)ColorConverter.ConvertFromString(output.BackgroundColor));
+        _still.Stretch = output?.FillMode switch
+        {
+            ScreenFillMode.UniformToFill => Stretch.UniformToFill,
+            ScreenFillMode.Stretch => Stretch.Fill,
+            ScreenFillMode.Original or ScreenFillMode.Custom => Stretch.None,
+            _ => Stretch.Uniform
+        };
+        _still.HorizontalAlignment = output?.Focus switch { CropFocus.Left => HorizontalAlignment.Left, CropFocus.Right => HorizontalAlignment.Right, _ => HorizontalAlignment.Center };
+        _still.VerticalAlignment = output?.Focus switch { CropFocus.Top => VerticalAlignment.Top, CropFocus.Bottom => VerticalAlignment.Bottom, _ => VerticalAlignment.Center };
+        // The mirrors act on the turned image, as in the video's transform.
+        _still.LayoutTransform = output is null ? Transform.Identity : new TransformGroup
+        {
+            Children = { new RotateTransform(output.RotationDegrees), new ScaleTransform(output.MirrorHorizontal ? -1 : 1, output.MirrorVertical ? -1 : 1) }
+        };
     }
 
     /// <summary>An image replaces the video surface; null brings the video surface back.</summary>

@@ -1,4 +1,5 @@
 using BelriNix.Application.Abstractions;
+using BelriNix.Application.Models;
 using BelriNix.Application.Services;
 using BelriNix.Domain.Entities;
 using LibVLCSharp.Shared;
@@ -22,6 +23,7 @@ public sealed class SponsorVideoPlayer : ISponsorVideoPlayer, IAsyncDisposable
     private Media? _media;
     private SponsorOverlayWindow? _overlayWindow;
     private SponsorVideo? _preloaded;
+    private LedOutputProfile? _preloadedOutput;
     private TaskCompletionSource<SponsorPlaybackResult>? _completion;
     private DateTimeOffset _startedAt;
     private SponsorPlaybackState _state;
@@ -40,6 +42,12 @@ public sealed class SponsorVideoPlayer : ISponsorVideoPlayer, IAsyncDisposable
     public bool IsPlaying => _state == SponsorPlaybackState.Playing;
     public Guid? CurrentVideoId { get; private set; }
     public SponsorPlaybackState State => _state;
+
+    /// <summary>
+    /// The LED profile the next sponsor is shown with, its fill mode already in the players' names;
+    /// null shows it black-backed and fitted, as it is.
+    /// </summary>
+    public LedOutputProfile? Output { get; set; }
 
     public event EventHandler<SponsorPlaybackCompletedEventArgs>? PlaybackCompleted;
     public event EventHandler<SponsorPlaybackFailedEventArgs>? PlaybackFailed;
@@ -87,8 +95,8 @@ public sealed class SponsorVideoPlayer : ISponsorVideoPlayer, IAsyncDisposable
             // Switching to a different sponsor while one is playing is refused. The same id passes
             // through, so ShowAsync can call this during its own playback.
             if (IsPlaying && CurrentVideoId != video.Id) throw new InvalidOperationException("Não é possível trocar o patrocinador durante a reprodução.");
-            // A video that is already preloaded is neither revalidated nor reloaded.
-            if (_preloaded?.Id == video.Id) return;
+            // A video that is already preloaded for the same output is neither revalidated nor reloaded.
+            if (_preloaded?.Id == video.Id && _preloadedOutput == Output) return;
             var validation = _validator.Validate(video, _options);
             if (!validation.IsValid || validation.Path is null)
             {
@@ -103,7 +111,7 @@ public sealed class SponsorVideoPlayer : ISponsorVideoPlayer, IAsyncDisposable
                 DisposeMedia();
                 if (_stillImage is null)
                 {
-                    _media = new Media(_libVlc!, validation.Path);
+                    _media = new Media(_libVlc!, validation.Path, FromType.FromPath, TransformOptions(Output));
                     _mediaPlayer!.Media = _media;
                     // The player is muted again here, so a newly loaded clip stays silent until
                     // ShowAsync sets the audio.
@@ -111,7 +119,7 @@ public sealed class SponsorVideoPlayer : ISponsorVideoPlayer, IAsyncDisposable
                     _mediaPlayer.Volume = 0;
                 }
             }).Task.ConfigureAwait(false);
-            _preloaded = video;
+            (_preloaded, _preloadedOutput) = (video, Output);
             TransitionTo(SponsorPlaybackState.Preloaded);
         }
         finally { _gate.Release(); }
@@ -138,6 +146,7 @@ public sealed class SponsorVideoPlayer : ISponsorVideoPlayer, IAsyncDisposable
             await _ownerWindow.Dispatcher.InvokeAsync(async () =>
             {
                 var bounds = _overlayWindow!.PositionToOwnerMonitor();
+                _overlayWindow.ApplyOutput(Output);
                 _overlayWindow.SetStillImage(_stillImage);
                 if (_stillImage is not null)
                 {
@@ -158,6 +167,7 @@ public sealed class SponsorVideoPlayer : ISponsorVideoPlayer, IAsyncDisposable
                 if (!_mediaPlayer.Play()) throw new InvalidOperationException("SPONSOR_PLAYBACK_START_FAILED");
                 // ConfigureAwait(true) keeps the remaining overlay calls on the dispatcher thread.
                 await WaitForFirstVideoOutputAsync(_mediaPlayer, cancellationToken).ConfigureAwait(true);
+                ApplyFill(_mediaPlayer, Output);
                 RaiseOverlayEvent("sponsor_overlay_frame_ready", bounds);
                 if (_overlayWindow.ShowOverlay()) RaiseOverlayEvent("sponsor_overlay_window_shown");
             }).Task.Unwrap().ConfigureAwait(false);
@@ -263,6 +273,55 @@ public sealed class SponsorVideoPlayer : ISponsorVideoPlayer, IAsyncDisposable
         }
         catch (TimeoutException) { throw new TimeoutException("SPONSOR_FIRST_FRAME_TIMEOUT"); }
         finally { player.Vout -= handler; }
+    }
+
+    /// <summary>
+    /// The profile's rotation and mirroring as LibVLC's transform filter, in media options. The
+    /// mirrors act on the turned picture, and both mirrors together are a half turn.
+    /// </summary>
+    private static string[] TransformOptions(LedOutputProfile? output)
+    {
+        if (output is null) return [];
+        var (degrees, flip) = Turn(output);
+        var type = flip ? degrees switch { 0 => "hflip", 90 => "transpose", 180 => "vflip", _ => "antitranspose" } : degrees.ToString();
+        return type == "0" ? [] : [":video-filter=transform", ":transform-type=" + type];
+    }
+
+    /// <summary>The profile's transform as a clockwise turn followed, or not, by a horizontal mirror.</summary>
+    private static (int Degrees, bool Flip) Turn(LedOutputProfile output)
+        => ((output.RotationDegrees + (output.MirrorVertical ? 180 : 0)) % 360, output.MirrorHorizontal != output.MirrorVertical);
+
+    /// <summary>
+    /// The profile's fill mode and focus through LibVLC, once the video's size is known. Aspect ratio,
+    /// crop and scale act on the decoded picture, before the transform turns it, so the output and
+    /// the focus are turned back onto it first: Stretch takes the output's aspect ratio, the crop keeps
+    /// the part of the picture that DisplayLayoutCalculator places inside the output, and Original
+    /// and Custom keep the video's own pixels.
+    /// </summary>
+    private static void ApplyFill(MediaPlayer player, LedOutputProfile? output)
+    {
+        player.AspectRatio = null;
+        player.CropGeometry = "";
+        player.Scale = 0;
+        uint width = 0, height = 0;
+        if (output is null || !player.Size(0, ref width, ref height) || width == 0 || height == 0) return;
+        var (degrees, flip) = Turn(output);
+        var (outputWidth, outputHeight) = degrees is 90 or 270 ? (output.PixelHeight, output.PixelWidth) : (output.PixelWidth, output.PixelHeight);
+        if (output.FillMode == ScreenFillMode.Stretch)
+        {
+            player.AspectRatio = $"{outputWidth}:{outputHeight}";
+            return;
+        }
+        CropFocus[] edges = [CropFocus.Top, CropFocus.Right, CropFocus.Bottom, CropFocus.Left];
+        var focus = !flip ? output.Focus : output.Focus switch { CropFocus.Left => CropFocus.Right, CropFocus.Right => CropFocus.Left, var other => other };
+        var edge = Array.IndexOf(edges, focus);
+        var placed = DisplayLayoutCalculator.Place(outputWidth, outputHeight, (int)width, (int)height,
+            new ContentLayout(output.FillMode, edge < 0 ? focus : edges[(edge + 4 - degrees / 90) % 4]));
+        var scale = placed.Width / width;
+        var (cropWidth, cropHeight) = ((int)(Math.Min(placed.Width, outputWidth) / scale), (int)(Math.Min(placed.Height, outputHeight) / scale));
+        if (cropWidth < width || cropHeight < height)
+            player.CropGeometry = $"{cropWidth}x{cropHeight}+{(int)(Math.Max(0, -placed.X) / scale)}+{(int)(Math.Max(0, -placed.Y) / scale)}";
+        if (output.FillMode is ScreenFillMode.Original or ScreenFillMode.Custom) player.Scale = 1;
     }
 
     /// <summary>
