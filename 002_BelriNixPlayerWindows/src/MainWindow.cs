@@ -191,18 +191,17 @@ public sealed class MainWindow : Window
 
     /// <summary>
     /// Takes saved settings over at once, moving the window when its source's monitor changed;
-    /// the monitor is chosen as AdminInteractionService.EnsureScreenWindowCreated chooses it.
+    /// ConfiguredScreen chooses it, as it does for a new window.
     /// </summary>
     public async Task ApplyConfigurationAsync(PublishedPlayerConfiguration configuration, bool updateYouTubeContent)
     {
-        var device = MonitorDeviceName(configuration);
-        var moved = device != MonitorDeviceName(_configuration);
+        var moved = ConfiguredMonitor(configuration, _source) != ConfiguredMonitor(_configuration, _source);
         _configuration = configuration;
         _plan.Configuration = configuration;
         if (configuration.General.PartnerLogos is not { Enabled: true } && !_logoTestActive) _partnerLogo = null;
         _brand?.UpdateSettings(BrandSettings());
         _templates?.UpdateWindowSettings(configuration.General.TemplateWindow ?? TemplateWindowSettings.Default);
-        if (moved && (System.Windows.Forms.Screen.AllScreens.FirstOrDefault(x => x.DeviceName == device) ?? System.Windows.Forms.Screen.PrimaryScreen) is { } target)
+        if (moved && ConfiguredScreen(configuration, _source) is { } target)
         {
             WindowState = WindowState.Normal;
             (Left, Top, Width, Height) = (target.Bounds.Left, target.Bounds.Top, target.Bounds.Width, target.Bounds.Height);
@@ -215,8 +214,15 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>The sponsor loop's monitor is the LED output's; the other sources use the general one.</summary>
-    private string? MonitorDeviceName(PublishedPlayerConfiguration configuration)
-        => _source == ScreenSource.Sponsors ? configuration.General.LedOutput?.MonitorDeviceName : configuration.General.MonitorDeviceName;
+    private static string? ConfiguredMonitor(PublishedPlayerConfiguration configuration, ScreenSource source)
+        => source == ScreenSource.Sponsors ? configuration.General.LedOutput?.MonitorDeviceName : configuration.General.MonitorDeviceName;
+
+    /// <summary>The attached screen of the source's monitor, else the primary screen (which can be null).</summary>
+    internal static System.Windows.Forms.Screen? ConfiguredScreen(PublishedPlayerConfiguration configuration, ScreenSource source)
+    {
+        var device = ConfiguredMonitor(configuration, source);
+        return System.Windows.Forms.Screen.AllScreens.FirstOrDefault(x => x.DeviceName == device) ?? System.Windows.Forms.Screen.PrimaryScreen;
+    }
 
     /// <summary>Portal content arrived: the screen takes the new sponsors, templates and logos.</summary>
     public Task ApplyRemoteContentAsync(PublishedPlayerConfiguration configuration, CancellationToken token)

@@ -238,8 +238,7 @@ public sealed class AdminInteractionService : IAdminInteractionService
         // The sponsors loop goes to the LED output monitor, while the other sources use the
         // general monitor setting. If the name matches no attached screen, the primary screen is
         // used. PrimaryScreen can itself be null, hence the check below.
-        var configuredDevice = source==ScreenSource.Sponsors ? configuration.General.LedOutput?.MonitorDeviceName : configuration.General.MonitorDeviceName;
-        var targetScreen = System.Windows.Forms.Screen.AllScreens.FirstOrDefault(x => x.DeviceName == configuredDevice) ?? System.Windows.Forms.Screen.PrimaryScreen;
+        var targetScreen = MainWindow.ConfiguredScreen(configuration, source);
         if (targetScreen is not null)
         {
             // Reset to Normal first, because a maximized window does not honour Left, Top, Width
