@@ -255,7 +255,7 @@ public sealed class NetlifyMessageDisplayCoordinator : IAsyncDisposable
 
     public void Start()
     {
-        if (IsRunning)
+        if (IsRunning && _cts is not null)
         {
             return;
         }
