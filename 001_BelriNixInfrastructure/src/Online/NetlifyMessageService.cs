@@ -184,6 +184,10 @@ public sealed class NetlifyMessageService : INetlifyMessageService
         {
             return null;
         }
+        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            return null;
+        }
     }
 
     /// <summary>
@@ -308,6 +312,10 @@ public sealed class NetlifyMessageService : INetlifyMessageService
             return response.IsSuccessStatusCode;
         }
         catch (HttpRequestException)
+        {
+            return false;
+        }
+        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             return false;
         }

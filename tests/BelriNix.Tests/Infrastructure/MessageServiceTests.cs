@@ -40,15 +40,18 @@ public sealed class MessageServiceTests
     }
 
     [Fact]
-    public async Task A_missing_function_and_a_network_failure_give_their_connection_states()
+    public async Task A_missing_function_a_network_failure_and_a_timeout_give_their_connection_states_and_no_result()
     {
         var missing = Service(new ReplyHandler(_ => new HttpResponseMessage(HttpStatusCode.NotFound)));
         var offline = Service(new ReplyHandler(_ => throw new HttpRequestException("offline")));
+        var timedOut = Service(new ReplyHandler(_ => throw new TaskCanceledException("timeout")));
 
         Assert.Empty(await missing.GetApprovedAsync());
         Assert.Empty(await offline.GetApprovedAsync());
         Assert.Equal(NetlifyMessagesConnectionState.NotFound, missing.LastConnectionState);
         Assert.Equal(NetlifyMessagesConnectionState.Offline, offline.LastConnectionState);
+        Assert.Null(await timedOut.GetImageAsync("m1"));
+        Assert.False(await timedOut.MarkDisplayedAsync("m1"));
     }
 
     private NetlifyMessageService Service(ReplyHandler handler)
