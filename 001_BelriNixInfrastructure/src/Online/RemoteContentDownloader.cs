@@ -115,6 +115,7 @@ public sealed class RemoteContentDownloader
         }
         // The finished file replaces any existing asset only after every part has been verified,
         // so an unverified file never appears under the final name.
+        await output.DisposeAsync();
         File.Move(partial, path, true);
         return path;
     }
