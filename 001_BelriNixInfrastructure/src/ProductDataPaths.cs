@@ -283,6 +283,21 @@ public static partial class ProductDataPaths
             LastWriteTimeUtcOrThrow(Path.Combine(currentSupport, "command-state.json")));
 
         MigratePlayerLegacyPair(legacySupport, currentSupport);
+        // A legacy canonical command-state file is carried over when no current one exists or
+        // when it is strictly fresher; on a tie the current file is kept. Only the canonical file
+        // is written, so the step below still weighs it against the current result/watermark pair.
+        string legacyCanonicalPath = Path.Combine(legacySupport, "command-state.json");
+        string currentCanonicalPath = Path.Combine(currentSupport, "command-state.json");
+        if (File.Exists(legacyCanonicalPath))
+        {
+            SupportCommandState legacyCanonical = ReadCommandStateFile(legacyCanonicalPath);
+            if (!File.Exists(currentCanonicalPath)
+                || legacyCanonical.IssuedAtUtc > ReadCommandStateFile(currentCanonicalPath).IssuedAtUtc)
+            {
+                Directory.CreateDirectory(currentSupport);
+                DurableFile.WriteAllTextAtomic(currentCanonicalPath, File.ReadAllText(legacyCanonicalPath));
+            }
+        }
         // The canonical command-state file is settled only after the legacy pair has been merged
         // into the current support folder, so it sees the merged result.
         EnsureCanonicalPlayerCommandState(currentSupport, migrationFloorUtc);
@@ -417,6 +432,24 @@ public static partial class ProductDataPaths
         // When neither source holds state, no canonical file is written.
         if (canonicalCandidate is not null)
             SupportCommandFiles.WriteCommandState(canonicalCandidate, currentSupport);
+    }
+
+    private static SupportCommandState ReadCommandStateFile(string path)
+    {
+        if (new FileInfo(path).Length > 65536)
+            throw new InvalidDataException(
+                "Command state is oversized; source was preserved.");
+        try
+        {
+            return SupportCommandFiles.ParseCommandState(File.ReadAllText(path));
+        }
+        catch (Exception exception) when (
+            exception is JsonException or IOException or UnauthorizedAccessException)
+        {
+            throw new InvalidDataException(
+                "Command state is invalid; source was preserved.",
+                exception);
+        }
     }
 
     /// <summary>

@@ -3,6 +3,7 @@ using System.Text.Json;
 using BelriNix.Infrastructure;
 using BelriNix.Infrastructure.Identity;
 using BelriNix.Infrastructure.Media;
+using BelriNix.Infrastructure.Online;
 using BelriNix.Infrastructure.Persistence;
 using Microsoft.Data.Sqlite;
 
@@ -58,6 +59,7 @@ CREATE TABLE campaigns (id TEXT);
         string legacyConfiguration = Path.Combine(_root, "legacy-configuration"), configuration = Path.Combine(_root, "configuration");
         var logo = Write(Path.Combine(legacy, "media", "logo.png"), [1, 2, 3]);
         Write(Path.Combine(legacy, "support", "device-token.bin"), [4, 5]);
+        Write(Path.Combine(legacy, "support", "command-state.json"), """{"issuedAtUtc":"2026-01-02T03:04:05+00:00","commandId":"c7","status":"completed"}"""u8.ToArray());
         Write(Path.Combine(legacyConfiguration, "installation.json"), "{}"u8.ToArray());
         var legacyDatabase = new LocalDatabase(Path.Combine(legacy, "data", "belrinix.db"));
         await legacyDatabase.InitializeAsync();
@@ -71,6 +73,7 @@ CREATE TABLE campaigns (id TEXT);
         Assert.False(Directory.Exists(legacy) || Directory.Exists(legacyConfiguration));
         Assert.True(File.Exists(Path.Combine(current, "support", "device-token.bin")) && File.Exists(Path.Combine(configuration, "installation.json")));
         Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(current, "media", "logo.png")));
+        Assert.Equal("c7", SupportCommandFiles.ParseCommandState(File.ReadAllText(Path.Combine(current, "support", "command-state.json"))).CommandId);
         Assert.Contains(JsonSerializer.Serialize(Path.Combine(current, "media", "logo.png")), Query(currentDatabase, "SELECT value FROM local_settings"));
     }
 
