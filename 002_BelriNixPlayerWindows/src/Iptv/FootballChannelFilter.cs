@@ -251,10 +251,11 @@ public static class FootballChannelFilter
         }
 
         // A leading country prefix is stripped, along with quality and codec tags and a trailing
-        // number. This makes "BR: ESPN 2 FHD" and "ESPN 2 HD" share one identity.
+        // number that follows such a tag. This makes "BR: ESPN 2 FHD" and "ESPN 2 HD" share one
+        // identity.
         normalized = Regex.Replace(normalized, @"^\s*(br|brasil|brazil)\s*[:|\-]\s*", "");
+        normalized = Regex.Replace(normalized, @"(?<=\b(4k|2160p?|uhd|fhd|full\s*hd|1080[pi]?|hd|720[pi]?|sd|480[pi]?|hevc|h\.?265|fps))\s+\d+$", " ");
         normalized = Regex.Replace(normalized, @"\b(4k|2160p?|uhd|fhd|full\s*hd|1080[pi]?|hd|720[pi]?|sd|480[pi]?|hevc|h\.?265|50\s*fps|60\s*fps)\b", " ");
-        normalized = Regex.Replace(normalized, @"\s+\d+$", " ");
         normalized = Regex.Replace(normalized, @"[\[\](){}|:_\-]+", " ");
         return Regex.Replace(normalized, @"\s+", " ").Trim();
     }

@@ -38,6 +38,7 @@ public sealed class PlayerMediaRulesTests : IDisposable
         Assert.Equal("3", Assert.Single(FootballChannelFilter.SelectQuality(channels, "Qualidade máxima")).StreamId);
         Assert.Equal("1", Assert.Single(FootballChannelFilter.SelectQuality(channels, "Econômico")).StreamId);
         Assert.Equal(3, FootballChannelFilter.SelectQuality(channels, "Todas as opções").Count);
+        Assert.Equal(3, FootballChannelFilter.SelectQuality([new("4", "ESPN", "1", null), new("5", "ESPN 2", "1", null), new("6", "ESPN 3", "1", null)], "Qualidade máxima").Count);
     }
 
     [Fact]
