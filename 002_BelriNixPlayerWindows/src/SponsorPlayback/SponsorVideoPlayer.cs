@@ -178,6 +178,7 @@ public sealed class SponsorVideoPlayer : ISponsorVideoPlayer, IAsyncDisposable
             RaiseOverlayEvent("sponsor_overlay_window_failed", errorCode: "SPONSOR_PLAYBACK_START_FAILED");
             RaiseFailure(video.Id, "SPONSOR_PLAYBACK_START_FAILED");
             await _ownerWindow.Dispatcher.InvokeAsync(() => _overlayWindow?.HideOverlay()).Task.ConfigureAwait(false);
+            await StopNativePlaybackAsync().ConfigureAwait(false);
             ExceptionDispatchInfo.Capture(ex).Throw();
         }
         finally { _gate.Release(); }
