@@ -45,6 +45,9 @@ public sealed class BrandOverlayWindow : Window
         _owner.LocationChanged += OnOwnerChanged;
         _owner.SizeChanged += OnOwnerChanged;
         _clockTimer.Tick += (_, _) => Tick();
+        // Sizes drawn from ActualWidth and ActualHeight are only known after layout, so the overlay
+        // redraws whenever its own size changes.
+        SizeChanged += (_, _) => Render();
         Position();
         Render();
     }
