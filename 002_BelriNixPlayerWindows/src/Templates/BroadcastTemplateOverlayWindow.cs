@@ -387,7 +387,21 @@ public sealed class BroadcastTemplateOverlayWindow : Window
         {
             // Always released, success or failure, so the overlay can be picked again.
             _videoOverlaysInTransition.Remove(overlay);
+            // Overlays no longer held as primary or standby are closed and leave the layer tree.
+            ReleaseIfDetached(overlay);
+            ReleaseIfDetached(previous);
         }
+    }
+
+    private void ReleaseIfDetached(BroadcastTemplateTransparentVideoOverlayWindow? overlay)
+    {
+        if (overlay is null
+            || _videoOverlaysInTransition.Contains(overlay)
+            || ReferenceEquals(overlay, _transparentVideoOverlay)
+            || ReferenceEquals(overlay, _standbyVideoOverlay))
+            return;
+        overlay.CloseSafely();
+        _layers.Children.Remove(overlay);
     }
 
     private void HideImageImmediately()
