@@ -300,6 +300,13 @@ namespace BelriNix.Player.Windows.YouTube
             core.Settings.IsZoomControlEnabled = false;
             // DevTools are forced off here; _enableDevTools is not read in this method.
             core.Settings.AreDevToolsEnabled = false;
+            core.NavigationStarting -= OnNavigationStarting;
+            core.FrameNavigationStarting -= OnFrameNavigationStarting;
+            core.NewWindowRequested -= OnNewWindowRequested;
+            core.DownloadStarting -= OnDownloadStarting;
+            core.PermissionRequested -= OnPermissionRequested;
+            core.WebMessageReceived -= OnWebMessageReceived;
+            core.ProcessFailed -= OnProcessFailed;
             core.NavigationStarting += OnNavigationStarting;
             core.FrameNavigationStarting += OnFrameNavigationStarting;
             core.NewWindowRequested += OnNewWindowRequested;
