@@ -53,8 +53,17 @@ public sealed class FfmpegMediaConversionService : IMediaConversionService
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         progress?.Report(0);
-        // After five minutes the timeout throws, but the process is not killed here.
-        await process.WaitForExitAsync(cancellationToken).WaitAsync(TimeSpan.FromMinutes(5), cancellationToken);
+        // After five minutes, or on cancellation, the wait throws and the process is killed here.
+        try
+        {
+            await process.WaitForExitAsync(cancellationToken).WaitAsync(TimeSpan.FromMinutes(5), cancellationToken);
+        }
+        catch
+        {
+            try { process.Kill(entireProcessTree: true); }
+            catch (InvalidOperationException) { }
+            throw;
+        }
         if (process.ExitCode != 0 || !File.Exists(outputPath) || new FileInfo(outputPath).Length == 0)
             throw new InvalidOperationException("Não foi possível converter o vídeo.");
         progress?.Report(1);

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using BelriNix.Infrastructure;
 using BelriNix.Infrastructure.Identity;
@@ -91,6 +93,26 @@ CREATE TABLE campaigns (id TEXT);
         Assert.Equal(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(mp4))).ToLowerInvariant(), imported.Sha256);
         Assert.Equal(imported.InternalPath, Assert.Single(Directory.GetFiles(paths.Source)));
         Assert.Empty(Directory.GetFiles(paths.Temporary));
+    }
+
+    [Fact]
+    public async Task A_cancelled_conversion_stops_ffmpeg()
+    {
+        var pidFile = Path.Combine(_root, "ffmpeg.pid");
+        var ffmpeg = Write(Path.Combine(_root, "ffmpeg"), Encoding.ASCII.GetBytes($"#!/bin/sh\necho $$ > '{pidFile}'\nexec sleep 60\n"));
+        File.SetUnixFileMode(ffmpeg, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new LocalMediaConversionService(ffmpeg).ConvertAsync(ffmpeg, Path.Combine(_root, "out.mp4"), null, cancel.Token));
+
+        try
+        {
+            using var process = Process.GetProcessById(int.Parse(File.ReadAllText(pidFile)));
+            Assert.True(process.WaitForExit(5000));
+        }
+        catch (ArgumentException)
+        {
+        }
     }
 
     private static string Write(string path, byte[] bytes)
