@@ -57,7 +57,7 @@ public sealed class RemoteContentDownloader(HttpClient http, Guid installation, 
      output.Position=offset;await output.WriteAsync(bytes,token);await output.FlushAsync(token);
      progress?.Report(offset+part.Size);await Task.Delay(250,token);
    }
-   File.Move(partial,path,true);return path;
+   await output.DisposeAsync();File.Move(partial,path,true);return path;
  }
  private static bool Matches(byte[] bytes,string hash)=>CryptographicOperations.FixedTimeEquals(SHA256.HashData(bytes),Convert.FromHexString(hash));
  private static async Task<bool> VerifyExistingAsync(string path,RemoteContentDescriptor descriptor,CancellationToken token)
