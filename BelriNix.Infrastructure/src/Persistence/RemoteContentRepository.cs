@@ -73,7 +73,7 @@ public sealed class RemoteContentRepository(LocalDatabase database)
             LocalGeneralSettings general = settingsValue is null ? new LocalGeneralSettings() : JsonSerializer.Deserialize<LocalGeneralSettings>(settingsValue, SupportProtocol.Json) ?? new LocalGeneralSettings();
             foreach (var (id, old) in prior)
             {
-                var local = await Local(id, old.Kind);
+                var local = await LocalFingerprint(id, old.Kind);
                 // Unless the manifest says to overwrite, every item applied earlier must still
                 // match the fingerprint stored for it. An exact match passes, and so do two
                 // tolerated forms: an older fingerprint that lacks one trailing field, and a
@@ -131,7 +131,7 @@ public sealed class RemoteContentRepository(LocalDatabase database)
                 if(kind!="logo") await Execute(kind=="video"?"UPDATE sponsor_videos SET active=0,deleted_utc=COALESCE(deleted_utc,$utc) WHERE id=$id":"UPDATE template_items SET active=0 WHERE id=$id",("$id",id),("$utc",DateTimeOffset.UtcNow.ToString("O")));
                 // The stored fingerprint of a removed item is refreshed to its present local
                 // state, so a later conflict check compares against what was actually left behind.
-                await Execute("UPDATE remote_content_items SET removed=1,fingerprint=$fingerprint WHERE id=$id",("$id",id),("$fingerprint",await Local(id,kind)));
+                await Execute("UPDATE remote_content_items SET removed=1,fingerprint=$fingerprint WHERE id=$id",("$id",id),("$fingerprint",await LocalFingerprint(id,kind)));
             }
             foreach(var p in prepared){var item=p.Item;var idText=item.Id.ToString();var now=DateTimeOffset.UtcNow.ToString("O");
                 if(item.Kind=="video"){await Execute("INSERT INTO media_assets(id,original_name,internal_name,original_format,size_bytes,sha256,status,created_utc,local_path,processed_format)\nVALUES($asset,$name,$internal,'MP4',$size,$hash,'Pronto',$utc,$path,'MP4')\nON CONFLICT(id) DO UPDATE SET local_path=$path,size_bytes=$size,sha256=$hash,status='Pronto';",("$asset",item.AssetId.ToString()),("$name",item.Name+".mp4"),("$internal",Path.GetFileName(p.Path)),("$size",item.Size),("$hash",p.Sha256),("$utc",now),("$path",p.Path));
@@ -143,7 +143,7 @@ public sealed class RemoteContentRepository(LocalDatabase database)
                 // The fingerprint is read back after the writes, inside the same transaction, so
                 // it captures exactly what was stored, including the assigned sort order.
                 await Execute("INSERT INTO remote_content_items(id,kind,fingerprint,removed) VALUES($id,$kind,$fingerprint,0) ON CONFLICT(id) DO UPDATE SET fingerprint=$fingerprint,removed=0",
-                    ("$id",idText),("$kind",item.Kind),("$fingerprint",await Local(idText,item.Kind)));}
+                    ("$id",idText),("$kind",item.Kind),("$fingerprint",await LocalFingerprint(idText,item.Kind)));}
             await Execute("INSERT INTO remote_content_state(id,revision,publication_id) VALUES(1,$revision,$publication) ON CONFLICT(id) DO UPDATE SET revision=$revision,publication_id=$publication",
                 ("$revision",manifest.Revision),("$publication",manifest.PublicationId.ToString()));
             // A cancellation arriving after the last write still aborts the whole publication. The
@@ -156,7 +156,7 @@ public sealed class RemoteContentRepository(LocalDatabase database)
             string LogoFingerprint(string id) => JsonSerializer.Serialize(general.PartnerLogos?.Items.FirstOrDefault(x => x.Id.ToString() == id), SupportProtocol.Json);
             // A row that has no content yet yields the literal "missing", so a deleted row shows
             // up as a change, not as a match.
-            async Task<string> Local(string id, string kind) => kind == "logo" ? LogoFingerprint(id)
+            async Task<string> LocalFingerprint(string id, string kind) => kind == "logo" ? LogoFingerprint(id)
                 : (string?)await Scalar(kind == "video"
                     ? "SELECT json_array(s.media_asset_id,s.display_name,s.duration_seconds,s.interval_seconds,s.active,s.sort_order,s.deleted_utc,m.local_path,s.company) FROM sponsor_videos s JOIN media_assets m ON m.id=s.media_asset_id WHERE s.id=$id"
                     : "SELECT json_array(name,image_path,display_seconds,interval_seconds,active,viewport_x,viewport_y,viewport_width,viewport_height,overlap_left,overlap_top,overlap_right,overlap_bottom,client_name) FROM template_items WHERE id=$id",
