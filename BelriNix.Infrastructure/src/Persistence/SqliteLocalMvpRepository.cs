@@ -163,9 +163,9 @@ VALUES($id,$name,$path,$duration,$interval,$active,$order,$vx,$vy,$vw,$vh,$ol,$o
 ON CONFLICT(id) DO UPDATE SET name=$name,image_path=$path,display_seconds=$duration,interval_seconds=$interval,active=$active,sort_order=$order,
   viewport_x=$vx,viewport_y=$vy,viewport_width=$vw,viewport_height=$vh,overlap_left=$ol,overlap_top=$ot,overlap_right=$orr,overlap_bottom=$ob,client_name=$client
 """, cancellationToken, ("$id", template.Id.ToString()), ("$name", template.Name), ("$path", template.ImagePath), ("$duration", template.DisplaySeconds),
-        ("$interval", template.IntervalSeconds), ("$active", template.IsActive), ("$order", template.SortOrder), ("$vx", F(template.ViewportX)),
-        ("$vy", F(template.ViewportY)), ("$vw", F(template.ViewportWidth)), ("$vh", F(template.ViewportHeight)), ("$ol", F(template.OverlapLeft)),
-        ("$ot", F(template.OverlapTop)), ("$orr", F(template.OverlapRight)), ("$ob", F(template.OverlapBottom)), ("$utc", Utc(DateTimeOffset.UtcNow)),
+        ("$interval", template.IntervalSeconds), ("$active", template.IsActive), ("$order", template.SortOrder), ("$vx", InvariantText(template.ViewportX)),
+        ("$vy", InvariantText(template.ViewportY)), ("$vw", InvariantText(template.ViewportWidth)), ("$vh", InvariantText(template.ViewportHeight)), ("$ol", InvariantText(template.OverlapLeft)),
+        ("$ot", InvariantText(template.OverlapTop)), ("$orr", InvariantText(template.OverlapRight)), ("$ob", InvariantText(template.OverlapBottom)), ("$utc", Utc(DateTimeOffset.UtcNow)),
         ("$client", template.ClientName));
 
     /// <summary>
@@ -315,5 +315,5 @@ VALUES($id,$person,$salutation,$custom,$type,$template,$final,$style,$position,$
     /// Instants are stored in UTC round-trip form, so text order is time order.
     /// </summary>
     private static string? Utc(DateTimeOffset? value) => value?.ToUniversalTime().ToString("O", Invariant);
-    private static string F(double value) => value.ToString(Invariant);
+    private static string InvariantText(double value) => value.ToString(Invariant);
 }
