@@ -51,7 +51,7 @@ public sealed class RemoteContentRepository(LocalDatabase database)
                 return await cmd.ExecuteScalarAsync(token);
             }
             async Task Execute(string sql, params (string, object?)[] values) => await Scalar(sql, values);
-            var revisionValue = await Scalar("SELECT revision FROM remote_content_state WHERE id=1"); var currentRevision = Convert.ToInt64(revisionValue ?? 0L);
+            var currentRevision = Convert.ToInt64(await Scalar("SELECT revision FROM remote_content_state WHERE id=1") ?? 0L);
             if (manifest.Revision < currentRevision) throw new InvalidDataException("Stale content publication.");
             // The same revision number under a different publication id means two different
             // publications claim one revision, so it is rejected rather than treated as already
