@@ -89,7 +89,7 @@ public sealed class RemoteContentDownloader
             token.ThrowIfCancellationRequested();
             // Parts sit at fixed 3 MiB strides, so part 2 starts at byte 6291456 whatever the
             // sizes of earlier parts.
-            var offset = part.Index * 3145728L;
+            var offset = part.Index * (long)RemoteContentProtocol.ChunkBytes;
             var existing = new byte[part.Size];
             output.Position = offset;
             // An already-present part is reused only if its bytes hash correctly; otherwise the
