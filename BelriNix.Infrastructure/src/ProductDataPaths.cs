@@ -902,7 +902,7 @@ public static partial class ProductDataPaths
         var currentLineage = ReadMigrationLineage(currentDatabase);
         if (!IsValidMigrationLineage(legacyLineage)
             || !IsValidMigrationLineage(currentLineage)
-            || currentLineage.Count > 18
+            || currentLineage.Count > LocalDatabase.CurrentSchemaVersion
             || currentLineage.Count <= legacyLineage.Count)
         {
             return false;
