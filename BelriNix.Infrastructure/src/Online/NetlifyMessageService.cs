@@ -298,7 +298,7 @@ public sealed class NetlifyMessageService : INetlifyMessageService
         {
             // The body is {"installationId": ..., "id": ...}. The anonymous type's names already
             // match the camelCase policy.
-            using var request = new HttpRequestMessage(HttpMethod.Post, "https://www.player-messages.example/.netlify/functions/" + function)
+            using var request = new HttpRequestMessage(HttpMethod.Post, $"{OfficialFunctionsBaseUrl}/{function}")
             {
                 Content = JsonContent.Create(new { installationId = _installationIdText, id = messageId }, options: JsonOptions),
             };
