@@ -45,12 +45,12 @@ internal static class ScheduledUpdateTask
             definition.Settings.ExecutionTimeLimit = "PT10M";
             definition.Settings.MultipleInstances = 2;
 
-            dynamic triggers = definition.Triggers.Create(1);
+            dynamic periodicTrigger = definition.Triggers.Create(1);
             // The first periodic run starts one minute after registration in local time, without
             // an offset, and then repeats every two minutes.
-            triggers.StartBoundary = DateTime.Now.AddMinutes(1).ToString("yyyy-MM-dd'T'HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
-            triggers.Enabled = true;
-            triggers.Repetition.Interval = RepetitionInterval;
+            periodicTrigger.StartBoundary = DateTime.Now.AddMinutes(1).ToString("yyyy-MM-dd'T'HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+            periodicTrigger.Enabled = true;
+            periodicTrigger.Repetition.Interval = RepetitionInterval;
 
             // Type 8 fires at boot; the delay makes it run 15 seconds after startup.
             dynamic bootTrigger = definition.Triggers.Create(8);
