@@ -113,8 +113,8 @@ public sealed class CommercialPlanningService
         var backlog = delivery.Remaining / 100m;
         var waiting = (decimal)Math.Min(24d, sinceLastDisplay.TotalHours);
         // A large subtraction pushes recently shown ads below any ad not shown recently.
-        var anti = recentlyDisplayed ? 1000m : 0m;
-        return lateness * 10m + backlog + commercialPriority * 10m + waiting - anti;
+        var recentPenalty = recentlyDisplayed ? 1000m : 0m;
+        return lateness * 10m + backlog + commercialPriority * 10m + waiting - recentPenalty;
     }
 
     /// <summary>
