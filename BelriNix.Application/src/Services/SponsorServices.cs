@@ -16,12 +16,12 @@ public static class SponsorScheduleFactory
         {
             // Unified playback overrides every sponsor's own timing: 110 s interval, 20 s
             // duration, 130 s schedule interval.
-            var interval=unified!=null&&unified.Enabled?110:item.IntervalSeconds;
-            var duration=unified!=null&&unified.Enabled?20:item.DurationSeconds;
+            var interval=unified!=null&&unified.Enabled?UnifiedPlaybackSettings.GapAfterSponsorSeconds:item.IntervalSeconds;
+            var duration=unified!=null&&unified.Enabled?UnifiedPlaybackSettings.SponsorDurationSeconds:item.DurationSeconds;
             // Items are built lazily; the sequence is evaluated when the schedule enumerates it.
             return new SponsorVideo(item.Id,item.Name,item.LocalPath,TimeSpan.FromSeconds(duration),item.Sha256,true,TimeSpan.FromSeconds(interval));
         });
-        return new(TimeSpan.FromSeconds(unified!=null&&unified.Enabled?130:configuration.General.DefaultIntervalSeconds),sponsorItems);
+        return new(TimeSpan.FromSeconds(unified!=null&&unified.Enabled?UnifiedPlaybackSettings.CycleSeconds:configuration.General.DefaultIntervalSeconds),sponsorItems);
     }
 
     /// <summary>
