@@ -62,7 +62,7 @@ public sealed record LocalGeneralSettings(
 
         (TemplateVideoViewport ?? TemplateVideoViewportSettings.Default).Validate();
         (TemplateWindow ?? TemplateWindowSettings.Default).Validate();
-        (QrCode ?? new QrCodeSettings(false, 180, "BottomRight", 24, 24, "", 0.72, 0.58, 100, true, "Escaneie o QR Code e envie sua mensagem para o telão.", "#06183B", "#FFFFFF", 24, 10)).Validate();
+        (QrCode ?? new QrCodeSettings(false, QrCodeSettings.DefaultSize, "BottomRight", 24, 24, "", 0.72, 0.58, 100, true, "Escaneie o QR Code e envie sua mensagem para o telão.", "#06183B", "#FFFFFF", 24, 10)).Validate();
         (BroadcastTemplate ?? BroadcastTemplateSettings.Default).Validate();
         (MessagePresentation ?? new MessagePresentationSettings("Centro da tela", 0.15, 0.35, 70d, "Centro da tela", 0.3, 0.2, 40, 100, 12, "Elegante", "Fade", "Fade", "#06183B", "#FFFFFF", "#EF2E3A", 88, 18, 24)).Validate();
         (LedOutput ?? new LedOutputProfile(1920, 1080, ScreenFillMode.UniformToFill, CropFocus.Center, 0, false, false, "#000000")).Validate();
