@@ -40,9 +40,9 @@ public sealed record DisplayMessage(
         // here.
         if (HasPhoto && !File.Exists(PhotoPath))
             throw new ArgumentException("A foto selecionada não foi encontrada.", nameof(PhotoPath));
-        if (PhotoSizePercent is < 15 or > 70)
+        if (PhotoSizePercent is < SpecialScreenMessage.MinPhotoSizePercent or > SpecialScreenMessage.MaxPhotoSizePercent)
             throw new ArgumentOutOfRangeException(nameof(PhotoSizePercent));
-        if (MessageSizePercent is < 50 or > 200)
+        if (MessageSizePercent is < SpecialScreenMessage.MinMessageSizePercent or > SpecialScreenMessage.MaxMessageSizePercent)
             throw new ArgumentOutOfRangeException(nameof(MessageSizePercent));
         return this;
     }
