@@ -14,19 +14,19 @@ public static class BroadcastTemplateStandard
 
     public const int ReferenceHeightPixels = 1080;
 
-    public const double ViewportX = 390.0 / 1920.0;
+    public const double ViewportX = (double)LeftColumnPixels / ReferenceWidthPixels;
 
     public const double ViewportY = 0.0;
 
     /// <summary>
     /// (1920 - 390) / 1920 = 1530 / 1920 = 0.796875 of the width.
     /// </summary>
-    public const double ViewportWidth = (ReferenceWidthPixels - LeftColumnPixels) / 1920.0;
+    public const double ViewportWidth = (ReferenceWidthPixels - LeftColumnPixels) / (double)ReferenceWidthPixels;
 
     /// <summary>
     /// (1080 - 241) / 1080 = 839 / 1080, about 0.777 of the height.
     /// </summary>
-    public const double ViewportHeight = (ReferenceHeightPixels - FooterPixels) / 1080.0;
+    public const double ViewportHeight = (ReferenceHeightPixels - FooterPixels) / (double)ReferenceHeightPixels;
 
     /// <summary>
     /// Zero overlaps keep the video out of the reserved column and footer.
