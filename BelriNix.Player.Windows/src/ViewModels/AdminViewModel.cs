@@ -835,7 +835,7 @@ public sealed class AdminViewModel : ObservableObject
     {
         try{
             var previous=await _service.GetGeneralAsync();
-            var bounds = System.Windows.Forms.Screen.AllScreens.FirstOrDefault(x=>x.DeviceName==SelectedMonitor) ?? System.Windows.Forms.Screen.PrimaryScreen;
+            var monitor = System.Windows.Forms.Screen.AllScreens.FirstOrDefault(x=>x.DeviceName==SelectedMonitor) ?? System.Windows.Forms.Screen.PrimaryScreen;
             var mainWindow=System.Windows.Application.Current?.MainWindow;
             // DPI comes from the main window and defaults to a scale of 1 when no window exists.
             // It is recorded with the monitor metrics.
@@ -843,27 +843,27 @@ public sealed class AdminViewModel : ObservableObject
             // The saved profile dictionary is copied so that the previous settings object is not
             // modified before the new one is saved.
             var profiles = previous.MonitorProfiles is null ? new() : new Dictionary<string,MonitorDisplayProfile>(previous.MonitorProfiles);
-            var screen=new LedOutputProfile(LedPixelWidth,LedPixelHeight,LedFillMode,LedCropFocus,LedRotationDegrees,LedMirrorHorizontal,LedMirrorVertical,LedBackgroundColor){MonitorDeviceName=SelectedLedMonitor,OffsetX=LedOffsetX,OffsetY=LedOffsetY}.Validate();
+            var ledOutput=new LedOutputProfile(LedPixelWidth,LedPixelHeight,LedFillMode,LedCropFocus,LedRotationDegrees,LedMirrorHorizontal,LedMirrorVertical,LedBackgroundColor){MonitorDeviceName=SelectedLedMonitor,OffsetX=LedOffsetX,OffsetY=LedOffsetY}.Validate();
             var displayOutput=new DisplayOutputProfile(DisplayPixelWidth,DisplayPixelHeight,DisplayOffsetX,DisplayOffsetY).Validate();
             ValidateOutputRegion("TV ao vivo e Reprodutor Web",SelectedScreen(SelectedMonitor),displayOutput.PixelWidth,displayOutput.PixelHeight,displayOutput.OffsetX,displayOutput.OffsetY);
-            ValidateOutputRegion("Painel LED",SelectedScreen(SelectedLedMonitor),screen.PixelWidth,screen.PixelHeight,screen.OffsetX,screen.OffsetY);
-            if(bounds is not null)
+            ValidateOutputRegion("Painel LED",SelectedScreen(SelectedLedMonitor),ledOutput.PixelWidth,ledOutput.PixelHeight,ledOutput.OffsetX,ledOutput.OffsetY);
+            if(monitor is not null)
             {
-                var metrics=new ScreenMetrics(bounds.DeviceName,bounds.Bounds.Width,bounds.Bounds.Height,dpiScale);
+                var metrics=new ScreenMetrics(monitor.DeviceName,monitor.Bounds.Width,monitor.Bounds.Height,dpiScale);
                 var sharedLayout=new ContentLayout(YouTubeFillMode,SelectedCropFocus);
                 // Every content type receives the same fill and focus, so the YouTube choice on
                 // screen applies to all of them.
                 var layouts=Enum.GetValues<DisplayContentType>().ToDictionary(kind=>kind,_=>sharedLayout);
                 // An existing profile keeps its other fields and only has metrics, safe area,
                 // layouts and logo placement replaced.
-                profiles[bounds.DeviceName] = profiles.TryGetValue(bounds.DeviceName,out var current)
+                profiles[monitor.DeviceName] = profiles.TryGetValue(monitor.DeviceName,out var current)
                     ? current with { Metrics=metrics, SafeAreaPercent=SafeAreaPercent, Layouts=layouts, LogoPlacement=previous.LogoPlacement }
                     : new MonitorDisplayProfile(metrics,SafeAreaPercent,layouts,previous.LogoPlacement);
-                profiles[bounds.DeviceName].Validate();
+                profiles[monitor.DeviceName].Validate();
             }
             var templateViewport=_templateVideoViewport.Validate();
             var templateWindow=_templateWindow.Validate();
-            var general=previous with{DefaultDurationSeconds=DefaultDuration,DefaultIntervalSeconds=DefaultInterval,TemplateDisplaySeconds=TemplateDuration,TemplateIntervalSeconds=TemplateInterval,TemplateVideoViewport=templateViewport,TemplateWindow=templateWindow,MonitorDeviceName=SelectedMonitor,TemplateName=SelectedTemplate,LogoPath=LogoPath,ShowLogoDuringSponsors=ShowLogoDuringSponsors,MonitorProfiles=profiles,UnifiedPlayback=new UnifiedPlaybackSettings(UnifiedPlaybackEnabled,UnifiedVideoInterval,TemplatesBetweenVideos),LedOutput=screen,DisplayOutput=displayOutput};
+            var general=previous with{DefaultDurationSeconds=DefaultDuration,DefaultIntervalSeconds=DefaultInterval,TemplateDisplaySeconds=TemplateDuration,TemplateIntervalSeconds=TemplateInterval,TemplateVideoViewport=templateViewport,TemplateWindow=templateWindow,MonitorDeviceName=SelectedMonitor,TemplateName=SelectedTemplate,LogoPath=LogoPath,ShowLogoDuringSponsors=ShowLogoDuringSponsors,MonitorProfiles=profiles,UnifiedPlayback=new UnifiedPlaybackSettings(UnifiedPlaybackEnabled,UnifiedVideoInterval,TemplatesBetweenVideos),LedOutput=ledOutput,DisplayOutput=displayOutput};
             // This runs before saving, so invalid interval combinations never reach storage. The
             // exception is shown as a message.
             general.ValidatePlaybackIntervals();
@@ -1191,11 +1191,11 @@ public sealed class AdminViewModel : ObservableObject
     private async Task ReloadTemplatesAsync()
     {
         // Template items are sized against the LED pixel size current at reload time.
-        var logoWidth=LedPixelWidth;
-        var logoHeight=LedPixelHeight;
+        var referenceWidth=LedPixelWidth;
+        var referenceHeight=LedPixelHeight;
         TemplateItems.Clear();
         foreach(var item in await _service.GetTemplatesAsync())
-            TemplateItems.Add(new TemplateItemViewModel(item,logoWidth,logoHeight));
+            TemplateItems.Add(new TemplateItemViewModel(item,referenceWidth,referenceHeight));
         RaiseMediaCenter();
     }
     private async Task AddTemplateAsync()
