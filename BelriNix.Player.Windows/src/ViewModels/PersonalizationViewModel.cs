@@ -27,7 +27,7 @@ public sealed class PersonalizationViewModel : ObservableObject
     private double _size = 18, _opacity = 80, _positionX = 85, _positionY = 12, _qrPositionX = 72, _qrPositionY = 58, _messagePositionX = 30, _messagePositionY = 20, _photoPositionX = 70, _photoPositionY = 50, _messageWidthPercent = 70;
     private int _effectIntervalSeconds = 4, _displayDurationSeconds = 10, _repeatIntervalSeconds = 60, _duration = 10, _qrOpacityPercent = 100, _qrMargin = 24, _qrCornerRadius = 18, _messageBackgroundOpacity = 88, _messageCornerRadius = 28, _messagePadding = 28;
     private bool _qrEnabled, _qrShowCaption, _broadcastTemplateEnabled, _logoEnabled, _loading;
-    private int _qrSize = 180, _photoSizePercent = 40, _messageSizePercent = 100;
+    private int _qrSize = QrCodeSettings.DefaultSize, _photoSizePercent = 40, _messageSizePercent = 100;
     private TemplateVideoViewportSettings _templateVideoViewport = TemplateVideoViewportSettings.Default;
 
     public PersonalizationViewModel(LocalMvpService service, IAdminInteractionService ui, LicenseViewModel? license, MessageModerationViewModel? messages)
@@ -51,9 +51,9 @@ public sealed class PersonalizationViewModel : ObservableObject
         RefreshMessageHistoryCommand = new AsyncRelayCommand(_ => LoadMessageHistoryAsync());
         ReuseMessageCommand = new RelayCommand(p => ReuseMessage(p as MessageHistoryRowViewModel));
         ArchiveMessageCommand = new AsyncRelayCommand(p => ArchiveMessageAsync(p as MessageHistoryRowViewModel));
-        IncreaseQrSizeCommand = new AsyncRelayCommand(_ => ChangeQrSizeAsync(20));
-        DecreaseQrSizeCommand = new AsyncRelayCommand(_ => ChangeQrSizeAsync(-20));
-        RestoreQrSizeCommand = new AsyncRelayCommand(_ => SetQrSizeAsync(180));
+        IncreaseQrSizeCommand = new AsyncRelayCommand(_ => ChangeQrSizeAsync(QrCodeSettings.SizeStep));
+        DecreaseQrSizeCommand = new AsyncRelayCommand(_ => ChangeQrSizeAsync(-QrCodeSettings.SizeStep));
+        RestoreQrSizeCommand = new AsyncRelayCommand(_ => SetQrSizeAsync(QrCodeSettings.DefaultSize));
         PreviewQrCommand = new RelayCommand(_ => PreviewQr());
         CopyQrLinkCommand = new RelayCommand(_ => CopyQrLink());
         OpenQrFormCommand = new RelayCommand(_ => { if (HasInstallationId) _ui.OpenExternal(QrCodeUrl); });
@@ -298,8 +298,8 @@ public sealed class PersonalizationViewModel : ObservableObject
             catch { return null; }
         }
     }
-    public int QrCodeMinSize => 120;
-    public int QrCodeMaxSize => 360;
+    public int QrCodeMinSize => QrCodeSettings.MinSize;
+    public int QrCodeMaxSize => QrCodeSettings.MaxSize;
     /// <summary>
     /// The id is Guid.Empty until the installation has been identified.
     /// </summary>
@@ -410,7 +410,7 @@ public sealed class PersonalizationViewModel : ObservableObject
             // Because of that, the matching change notifications are raised by hand in the loop
             // below.
             _logoEnabled = presentation.IsEnabled;
-            var qr = (general.QrCode ?? new QrCodeSettings(false, 180, "BottomRight", 24, 24, "", .72, .58, 100, true,
+            var qr = (general.QrCode ?? new QrCodeSettings(false, QrCodeSettings.DefaultSize, "BottomRight", 24, 24, "", .72, .58, 100, true,
                 "Escaneie o QR Code e envie sua mensagem para o telão.", "#06183B", "#FFFFFF", 24, 10)).Validate();
             _qrEnabled = qr.Enabled;
             _qrSize = qr.Size;
@@ -463,10 +463,10 @@ public sealed class PersonalizationViewModel : ObservableObject
     /// <summary>
     /// The range 120..360 matches QrCodeMinSize and QrCodeMaxSize. Example: at 350, +20 gives 360.
     /// </summary>
-    private async Task ChangeQrSizeAsync(int delta) => await SetQrSizeAsync(Math.Clamp(QrCodeSize + delta, 120, 360));
+    private async Task ChangeQrSizeAsync(int delta) => await SetQrSizeAsync(Math.Clamp(QrCodeSize + delta, QrCodeSettings.MinSize, QrCodeSettings.MaxSize));
     private async Task SetQrSizeAsync(int size)
     {
-        QrCodeSize = Math.Clamp(size, 120, 360);
+        QrCodeSize = Math.Clamp(size, QrCodeSettings.MinSize, QrCodeSettings.MaxSize);
         await SaveQrSettingsAsync();
     }
 
@@ -823,7 +823,7 @@ public sealed class PersonalizationViewModel : ObservableObject
 
     private QrCodeSettings BuildQrSettings(QrCodeSettings? current)
     {
-        var safeCurrent = current ?? new QrCodeSettings(false, 180, "BottomRight", 24, 24, "", .72, .58, 100, true,
+        var safeCurrent = current ?? new QrCodeSettings(false, QrCodeSettings.DefaultSize, "BottomRight", 24, 24, "", .72, .58, 100, true,
             "Escaneie o QR Code e envie sua mensagem para o telão.", "#06183B", "#FFFFFF", 24, 10);
         // Without an installation id, the previously stored URL is kept instead of being
         // overwritten with an empty one.
