@@ -92,7 +92,7 @@ public sealed class MessageModerationViewModel : ObservableObject
         get => _sizePercent;
         // The range is 50 to 200. Starting at 100, ten increase steps reach 200, and further steps
         // have no effect.
-        set => Set(ref _sizePercent, Math.Clamp(value, 50, 200));
+        set => Set(ref _sizePercent, Math.Clamp(value, SpecialScreenMessage.MinMessageSizePercent, SpecialScreenMessage.MaxMessageSizePercent));
     }
 
     public void ApplyPresentationSettings(MessagePresentationSettings settings)

@@ -235,8 +235,8 @@ public sealed class PersonalizationViewModel : ObservableObject
     public bool IsCustomPhotoPosition => PhotoPosition == "Posição personalizada";
     public double PhotoPositionXPercent { get => _photoPositionX; set => Set(ref _photoPositionX, Math.Clamp(value, 0, 100)); }
     public double PhotoPositionYPercent { get => _photoPositionY; set => Set(ref _photoPositionY, Math.Clamp(value, 0, 100)); }
-    public int PhotoSizePercent { get => _photoSizePercent; set => Set(ref _photoSizePercent, Math.Clamp(value, 15, 70)); }
-    public int MessageSizePercent { get => _messageSizePercent; set { if (Set(ref _messageSizePercent, Math.Clamp(value, 50, 200))) Raise(nameof(PreviewMessageFontSize)); } }
+    public int PhotoSizePercent { get => _photoSizePercent; set => Set(ref _photoSizePercent, Math.Clamp(value, SpecialScreenMessage.MinPhotoSizePercent, SpecialScreenMessage.MaxPhotoSizePercent)); }
+    public int MessageSizePercent { get => _messageSizePercent; set { if (Set(ref _messageSizePercent, Math.Clamp(value, SpecialScreenMessage.MinMessageSizePercent, SpecialScreenMessage.MaxMessageSizePercent))) Raise(nameof(PreviewMessageFontSize)); } }
     public RelayCommand IncreasePhotoSizeCommand { get; }
     public RelayCommand DecreasePhotoSizeCommand { get; }
     public RelayCommand RestorePhotoSizeCommand { get; }
