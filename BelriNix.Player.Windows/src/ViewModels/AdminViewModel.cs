@@ -288,8 +288,8 @@ public sealed class AdminViewModel : ObservableObject
     /// </summary>
     public string AutomaticTemplateVideoAreaText =>
         $"Fallback seguro: X = 390 px, Y = 0 px, " +
-        $"área = {Math.Max(1,_templateViewportReferenceWidth-390)} × " +
-        $"{Math.Max(1,_templateViewportReferenceHeight-241)} px. " +
+        $"área = {Math.Max(1,_templateViewportReferenceWidth-BroadcastTemplateStandard.LeftColumnPixels)} × " +
+        $"{Math.Max(1,_templateViewportReferenceHeight-BroadcastTemplateStandard.FooterPixels)} px. " +
         $"Rodapé reservado = 241 px.";
     public int TemplateViewportXPixels
     {
@@ -1214,7 +1214,7 @@ public sealed class AdminViewModel : ObservableObject
             var isVideo=extension is ".mp4" or ".mov" or ".webm";
             var item=new LocalTemplateItem(
                 Guid.NewGuid(),Path.GetFileNameWithoutExtension(path),validated,
-                DefaultDuration,DefaultInterval,true,templates.Count,.203125,0,.796875,0.7768518518518519,0,0,0,0,SelectedMediaClient);
+                DefaultDuration,DefaultInterval,true,templates.Count,BroadcastTemplateStandard.ViewportX,BroadcastTemplateStandard.ViewportY,BroadcastTemplateStandard.ViewportWidth,BroadcastTemplateStandard.ViewportHeight,BroadcastTemplateStandard.OverlapLeft,BroadcastTemplateStandard.OverlapTop,BroadcastTemplateStandard.OverlapRight,BroadcastTemplateStandard.OverlapBottom,SelectedMediaClient);
             await _service.SaveTemplateAsync(item);
             persisted=true;
             await RefreshRunningConfigurationAsync();
