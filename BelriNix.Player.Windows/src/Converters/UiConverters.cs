@@ -21,13 +21,13 @@ public sealed class ScreenPositionToAlignmentConverter : IValueConverter
         // the player.
         return position switch
         {
-            "Superior esquerdo" => horizontal ? (object)HorizontalAlignment.Left : VerticalAlignment.Top,
-            "Superior direito" => horizontal ? (object)HorizontalAlignment.Right : VerticalAlignment.Top,
-            "Inferior esquerdo" => horizontal ? (object)HorizontalAlignment.Left : VerticalAlignment.Bottom,
-            "Inferior direito" => horizontal ? (object)HorizontalAlignment.Right : VerticalAlignment.Bottom,
-            "Centro superior" => horizontal ? (object)HorizontalAlignment.Center : VerticalAlignment.Top,
-            "Centro inferior" => horizontal ? (object)HorizontalAlignment.Center : VerticalAlignment.Bottom,
-            _ => horizontal ? (object)HorizontalAlignment.Center : VerticalAlignment.Center,
+            "Superior esquerdo" => horizontal ? HorizontalAlignment.Left : VerticalAlignment.Top,
+            "Superior direito" => horizontal ? HorizontalAlignment.Right : VerticalAlignment.Top,
+            "Inferior esquerdo" => horizontal ? HorizontalAlignment.Left : VerticalAlignment.Bottom,
+            "Inferior direito" => horizontal ? HorizontalAlignment.Right : VerticalAlignment.Bottom,
+            "Centro superior" => horizontal ? HorizontalAlignment.Center : VerticalAlignment.Top,
+            "Centro inferior" => horizontal ? HorizontalAlignment.Center : VerticalAlignment.Bottom,
+            _ => horizontal ? HorizontalAlignment.Center : VerticalAlignment.Center,
         };
     }
 
