@@ -428,7 +428,7 @@ public partial class AdminWindow
         var rawSponsors = (await _viewModel.LocalService.GetSponsorsAsync(token))
             .Where(item => !item.IsDeleted)
             .ToArray();
-        var activeSponsors = rawSponsors
+        var sponsors = rawSponsors
             .Where(item => !item.IsDeleted)
             .OrderBy(item => item.SortOrder)
             .ThenBy(item => item.Name, StringComparer.CurrentCultureIgnoreCase)
@@ -442,7 +442,7 @@ public partial class AdminWindow
         // The inventory token is built from the full non-deleted list. The 200-item cap applies
         // only to what is reported, so the token still covers sponsors beyond the cap.
         var inventoryToken = RemoteInventoryToken.Create(rawSponsors);
-        var current = activeSponsors.FirstOrDefault(item => item.IsCurrent);
+        var current = sponsors.FirstOrDefault(item => item.IsCurrent);
         var observation = interaction is null
             ? new RemotePlaybackObservation("unknown", null, null)
             : await interaction.GetRemotePlaybackObservationAsync(token);
@@ -553,7 +553,7 @@ public partial class AdminWindow
             CurrentContentName: contentTitle,
             PositionSeconds: observation.PositionSeconds,
             Volume: observation.Volume,
-            Sponsors: activeSponsors,
+            Sponsors: sponsors,
             ChannelCatalogToken: futebol?.Token,
             Channels: futebol?.Channels,
             Templates: templates,
