@@ -125,8 +125,8 @@ public sealed class BrandOverlayWindow : Window
             // The logo obeys ShowLogoDuringSponsors in addition to its template visibility rule.
             // The other elements only follow the rule.
             if (element.Type == TemplateElementType.Logo && _sponsorActive && !_settings.ShowLogoDuringSponsors) continue;
-            var element2 = Create(element);
-            if (element2 != null) _root.Children.Add(element2);
+            var created = Create(element);
+            if (created != null) _root.Children.Add(created);
         }
         var qrCode = CreateQrCode();
         // The QR code is added last so that it draws above the template elements in the grid.

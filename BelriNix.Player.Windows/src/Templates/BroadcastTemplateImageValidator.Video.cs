@@ -16,10 +16,10 @@ public static partial class BroadcastTemplateImageValidator
             using var stream = System.IO.File.OpenRead(sourcePath);
             read = stream.ReadAtLeast(header, header.Length, throwOnEndOfStream: false);
         }
-        var container = extension == ".webm"
+        var matchesContainer = extension == ".webm"
             ? header[0] == 0x1A && header[1] == 0x45 && header[2] == 0xDF && header[3] == 0xA3
             : System.Text.Encoding.ASCII.GetString(header, 4, 4) is "ftyp" or "moov" or "mdat" or "wide" or "free" or "skip";
-        if (read < header.Length || !container)
+        if (read < header.Length || !matchesContainer)
             throw new System.ArgumentException(
                 $"O vídeo deve ser um MP4, MOV ou WebM válido de até {MaxVideoBytes / 1_048_576} MB.");
     }

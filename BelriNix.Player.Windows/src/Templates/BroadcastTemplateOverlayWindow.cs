@@ -101,9 +101,9 @@ public sealed class BroadcastTemplateOverlayWindow : Window
         {
             // A video already preloaded for this path is reused; otherwise an idle overlay is
             // picked and loads on demand.
-            var transparent = FindReadyVideoOverlay(path) ?? VideoOverlayForPreload();
+            var overlay = FindReadyVideoOverlay(path) ?? VideoOverlayForPreload();
             _ = ShowVideoWhenReadyAsync(
-                transparent,
+                overlay,
                 path,
                 videoSettings,
                 revision,
@@ -174,9 +174,9 @@ public sealed class BroadcastTemplateOverlayWindow : Window
         if (IsOverlayVideo(path))
         {
             // No flying, no opacity animation — video is a hard cut.
-            var transparent = FindReadyVideoOverlay(path) ?? VideoOverlayForPreload();
+            var overlay = FindReadyVideoOverlay(path) ?? VideoOverlayForPreload();
             _ = ShowVideoWhenReadyAsync(
-                transparent,
+                overlay,
                 path,
                 videoSettings,
                 revision,
