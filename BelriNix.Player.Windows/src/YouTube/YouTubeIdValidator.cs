@@ -134,11 +134,11 @@ public static partial class YouTubeIdValidator
         // nothing.
         foreach (var pair in query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
         {
-            var separator = pair.Split('=', 2, StringSplitOptions.None);
-            if (separator.Length == 2 && Uri.UnescapeDataString(separator[0]).Equals(key, StringComparison.Ordinal))
+            var parts = pair.Split('=', 2, StringSplitOptions.None);
+            if (parts.Length == 2 && Uri.UnescapeDataString(parts[0]).Equals(key, StringComparison.Ordinal))
             {
                 // Values are unescaped before validation, so %2D becomes "-".
-                return Uri.UnescapeDataString(separator[1]);
+                return Uri.UnescapeDataString(parts[1]);
             }
         }
 
