@@ -604,7 +604,7 @@ public partial class IptvView : UserControl, IAsyncDisposable
         _playCancellation?.Cancel();
         _playCancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token, externalToken);
         var token = _playCancellation.Token;
-        var playGuard = _playCancellation;
+        var cancellation = _playCancellation;
         UpdateControls();
         SetPlayerState(
             "Abrindo canal", 
@@ -708,7 +708,7 @@ public partial class IptvView : UserControl, IAsyncDisposable
         {
             // A newer play request may already have installed its own source; clearing only our
             // own keeps that one cancellable.
-            if (ReferenceEquals(_playCancellation, playGuard))
+            if (ReferenceEquals(_playCancellation, cancellation))
             {
                 _playCancellation = null;
             }
