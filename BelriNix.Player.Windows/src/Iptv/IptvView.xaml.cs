@@ -220,8 +220,7 @@ public partial class IptvView : UserControl, IAsyncDisposable
         // A stale token means the remote picked from an older or differently filtered list, so the
         // request is rejected rather than playing a channel that may not match.
         var (currentToken, _, _, _) = GetRemoteCatalog();
-        var tokenMatch = string.Equals(currentToken, expectedToken, StringComparison.OrdinalIgnoreCase);
-        if (!tokenMatch)
+        if (!string.Equals(currentToken, expectedToken, StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }

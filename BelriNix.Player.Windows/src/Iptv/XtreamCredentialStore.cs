@@ -146,8 +146,7 @@ public sealed class XtreamCredentialStore
     private IEnumerable<string> EnumerateCredentialFiles()
     {
         yield return _filePath;
-        var temporaryPrimary = _filePath + ".tmp";
-        yield return temporaryPrimary;
+        yield return _filePath + ".tmp";
         var fullPath = Path.GetFullPath(_filePath);
         var directory = Path.GetDirectoryName(fullPath);
         if (directory is null || !Directory.Exists(directory))
