@@ -13,7 +13,7 @@ using BelriNix.Infrastructure;
 namespace BelriNix.Player.Windows.Iptv;
 
 /// <summary>
-/// Persiste conexões Xtream (CA-2, CA-16). A senha é o dado sensível — protegida
+/// Persiste conexões Xtream. A senha é o dado sensível — protegida
 /// com DPAPI do Windows (CurrentUser) antes de gravar, de modo que só seja legível na
 /// mesma conta Windows.
 /// </summary>

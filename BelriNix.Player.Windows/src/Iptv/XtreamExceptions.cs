@@ -2,7 +2,7 @@ using System;
 
 namespace BelriNix.Player.Windows.Iptv;
 
-/// <summary>Falhas do provedor Xtream mapeadas para exceções tipadas (CA-2, CA-10, CA-15).</summary>
+/// <summary>Falhas do provedor Xtream mapeadas para exceções tipadas.</summary>
 public sealed class XtreamAuthenticationException : Exception
 {
     /// <summary>

@@ -19,7 +19,7 @@ public sealed record XtreamCategory(string CategoryId, string CategoryName)
     public override string ToString() => CategoryName;
 }
 
-/// <summary>Canal ao vivo do catálogo Xtream. <c>StreamId</c> vem como string para aceitar IDs grandes (CA-1).</summary>
+/// <summary>Canal ao vivo do catálogo Xtream. <c>StreamId</c> vem como string para aceitar IDs grandes.</summary>
 public sealed record XtreamChannel(
     string StreamId,
     string Name,
