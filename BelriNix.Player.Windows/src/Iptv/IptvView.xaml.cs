@@ -220,8 +220,7 @@ public partial class IptvView : UserControl, IAsyncDisposable
         // A stale token means the remote picked from an older or differently filtered list, so the
         // request is rejected rather than playing a channel that may not match.
         var (currentToken, _, _, _) = GetRemoteCatalog();
-        var tokenMatch = string.Equals(currentToken, expectedToken, StringComparison.OrdinalIgnoreCase);
-        if (!tokenMatch)
+        if (!string.Equals(currentToken, expectedToken, StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
@@ -604,7 +603,7 @@ public partial class IptvView : UserControl, IAsyncDisposable
         _playCancellation?.Cancel();
         _playCancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token, externalToken);
         var token = _playCancellation.Token;
-        var playGuard = _playCancellation;
+        var cancellation = _playCancellation;
         UpdateControls();
         SetPlayerState(
             "Abrindo canal", 
@@ -708,7 +707,7 @@ public partial class IptvView : UserControl, IAsyncDisposable
         {
             // A newer play request may already have installed its own source; clearing only our
             // own keeps that one cancellable.
-            if (ReferenceEquals(_playCancellation, playGuard))
+            if (ReferenceEquals(_playCancellation, cancellation))
             {
                 _playCancellation = null;
             }

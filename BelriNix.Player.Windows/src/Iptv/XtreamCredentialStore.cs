@@ -13,7 +13,7 @@ using BelriNix.Infrastructure;
 namespace BelriNix.Player.Windows.Iptv;
 
 /// <summary>
-/// Persiste conexões Xtream (CA-2, CA-16). A senha é o dado sensível — protegida
+/// Persiste conexões Xtream. A senha é o dado sensível — protegida
 /// com DPAPI do Windows (CurrentUser) antes de gravar, de modo que só seja legível na
 /// mesma conta Windows.
 /// </summary>
@@ -146,8 +146,7 @@ public sealed class XtreamCredentialStore
     private IEnumerable<string> EnumerateCredentialFiles()
     {
         yield return _filePath;
-        var temporaryPrimary = _filePath + ".tmp";
-        yield return temporaryPrimary;
+        yield return _filePath + ".tmp";
         var fullPath = Path.GetFullPath(_filePath);
         var directory = Path.GetDirectoryName(fullPath);
         if (directory is null || !Directory.Exists(directory))
