@@ -290,9 +290,9 @@ public static partial class ProductDataPaths
         string currentCanonicalPath = Path.Combine(currentSupport, "command-state.json");
         if (File.Exists(legacyCanonicalPath))
         {
-            SupportCommandState legacyCanonical = ReadCommandStateFile(legacyCanonicalPath);
+            SupportCommandState legacyCanonical = ReadCommandStateFile(legacyCanonicalPath, "Legacy");
             if (!File.Exists(currentCanonicalPath)
-                || legacyCanonical.IssuedAtUtc > ReadCommandStateFile(currentCanonicalPath).IssuedAtUtc)
+                || legacyCanonical.IssuedAtUtc > ReadCommandStateFile(currentCanonicalPath, "Current").IssuedAtUtc)
             {
                 Directory.CreateDirectory(currentSupport);
                 DurableFile.WriteAllTextAtomic(currentCanonicalPath, File.ReadAllText(legacyCanonicalPath));
@@ -382,25 +382,7 @@ public static partial class ProductDataPaths
         string watermarkPath = Path.Combine(currentSupport, "last-command-issued.txt");
 
         if (File.Exists(canonicalPath))
-        {
-            // A file over 64 KiB is refused before it is read, and the migration stops with the
-            // source still in place.
-            if (new FileInfo(canonicalPath).Length > 65536)
-                throw new InvalidDataException(
-                    "Current command state is oversized; source was preserved.");
-            try
-            {
-                canonical = SupportCommandFiles.ParseCommandState(
-                    File.ReadAllText(canonicalPath));
-            }
-            catch (Exception exception) when (
-                exception is JsonException or IOException or UnauthorizedAccessException)
-            {
-                throw new InvalidDataException(
-                    "Current command state is invalid; source was preserved.",
-                    exception);
-            }
-        }
+            canonical = ReadCommandStateFile(canonicalPath, "Current");
 
         // A result without a watermark is dated at the floor or at the latest write time of the
         // three files. A watermark without a result becomes a failed entry with the command id
@@ -434,11 +416,15 @@ public static partial class ProductDataPaths
             SupportCommandFiles.WriteCommandState(canonicalCandidate, currentSupport);
     }
 
-    private static SupportCommandState ReadCommandStateFile(string path)
+    /// <summary>
+    /// A file over 64 KiB is refused before it is read, and the migration stops with the source
+    /// still in place; side ("Legacy" or "Current") names the file in the error.
+    /// </summary>
+    private static SupportCommandState ReadCommandStateFile(string path, string side)
     {
         if (new FileInfo(path).Length > 65536)
             throw new InvalidDataException(
-                "Command state is oversized; source was preserved.");
+                side + " command state is oversized; source was preserved.");
         try
         {
             return SupportCommandFiles.ParseCommandState(File.ReadAllText(path));
@@ -447,7 +433,7 @@ public static partial class ProductDataPaths
             exception is JsonException or IOException or UnauthorizedAccessException)
         {
             throw new InvalidDataException(
-                "Command state is invalid; source was preserved.",
+                side + " command state is invalid; source was preserved.",
                 exception);
         }
     }
