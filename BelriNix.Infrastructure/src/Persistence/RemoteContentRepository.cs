@@ -76,11 +76,11 @@ public sealed class RemoteContentRepository(LocalDatabase database)
                 var local = await LocalFingerprint(id, old.Kind);
                 // Unless the manifest says to overwrite, every item applied earlier must still
                 // match the fingerprint stored for it. An exact match passes, and so do two
-                // tolerated forms: an older fingerprint that lacks one trailing field, and a
-                // template whose only change is its sort order. Any other difference throws a
-                // conflict before anything is written.
+                // tolerated forms: an older fingerprint that lacks one trailing field, and an older
+                // template fingerprint that, once its sort order is left out, lacks only that field.
+                // Any other difference throws a conflict before anything is written.
                 if (!manifest.OverwriteLocal && local != old.Fingerprint && !IsLegacyFingerprintCompatible(old.Kind, old.Fingerprint, local)
-                    && !(old.Kind == "template" && TemplateFingerprintWithoutOrder(old.Fingerprint) == local))
+                    && !(old.Kind == "template" && IsLegacyFingerprintCompatible(old.Kind, TemplateFingerprintWithoutOrder(old.Fingerprint), local)))
                     throw new RemoteContentConflictException(Guid.Parse(id));
             }
             // Remote items may not change kind between publications. An id never seen remotely is
@@ -165,8 +165,8 @@ public sealed class RemoteContentRepository(LocalDatabase database)
     }
 
     /// <summary>
-    /// The template fingerprint has 14 fields, and index 5 is the active flag; the order field is
-    /// not part of it. Any other shape, or unparsable text, comes back unchanged.
+    /// The older template fingerprint has 14 fields, and index 5 is the order field, which the
+    /// current one leaves out. Any other shape, or unparsable text, comes back unchanged.
     /// </summary>
     private static string TemplateFingerprintWithoutOrder(string fingerprint)
     {

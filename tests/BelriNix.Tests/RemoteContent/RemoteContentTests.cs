@@ -75,4 +75,34 @@ public sealed class RemoteContentTests : IDisposable
         Assert.Contains(file, await repository.ReferencedPathsAsync());
         await Assert.ThrowsAsync<InvalidDataException>(() => repository.ApplyAsync(Publication(), prepared));
     }
+
+    [Fact]
+    public async Task Repository_accepts_a_template_stored_under_the_older_fingerprint_with_its_sort_order()
+    {
+        var database = new LocalDatabase(Path.Combine(_folder, "player.db"));
+        await database.InitializeAsync();
+        var repository = new RemoteContentRepository(database);
+        var file = Path.Combine(_folder, "frame.png");
+        File.WriteAllBytes(file, new byte[64]);
+        var item = new RemoteContentItem(Guid.NewGuid(), Guid.NewGuid(), "template", "Moldura", 20, 180, true, 0, 64, ".png", new string('a', 64));
+        PreparedRemoteContent[] prepared = [new(item, file, new string('b', 64))];
+        var now = DateTimeOffset.UtcNow;
+        RemoteContentManifest Publication(long revision) => new("content-manifest", Guid.NewGuid(), revision, Guid.NewGuid(), [item], false, now, now.AddHours(1));
+        await repository.ApplyAsync(Publication(1), prepared);
+
+        // The older fingerprint held the sort order after the active flag and no client name.
+        await using (var connection = new SqliteConnection(database.ConnectionString))
+        {
+            await connection.OpenAsync();
+            await using var command = connection.CreateCommand();
+            command.CommandText = "UPDATE remote_content_items SET fingerprint=(SELECT json_array(name,image_path,display_seconds,interval_seconds,active,sort_order,viewport_x,viewport_y,viewport_width,viewport_height,overlap_left,overlap_top,overlap_right,overlap_bottom) FROM template_items WHERE id=$id) WHERE id=$id;"
+                + "UPDATE template_items SET sort_order=7 WHERE id=$id";
+            command.Parameters.AddWithValue("$id", item.Id.ToString());
+            await command.ExecuteNonQueryAsync();
+        }
+
+        await repository.ApplyAsync(Publication(2), prepared);
+
+        Assert.Equal(2, await repository.RevisionAsync());
+    }
 }
