@@ -512,6 +512,10 @@ public partial class IptvView : UserControl, IAsyncDisposable
         catch (OperationCanceledException)
         {
         }
+        catch (Exception exception)
+        {
+            Trace.TraceWarning("IPTV_CATALOG_MODE: {0}", exception.GetType().Name);
+        }
     }
 
     private void ListMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -562,7 +566,17 @@ public partial class IptvView : UserControl, IAsyncDisposable
             _favoriteIds.Remove(channel.StreamId);
         }
 
-        await SavePreferencesAsync();
+        try
+        {
+            await SavePreferencesAsync();
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception exception)
+        {
+            Trace.TraceWarning("IPTV_FAVORITE_SAVE: {0}", exception.GetType().Name);
+        }
 
         RefreshChannels();
     }
